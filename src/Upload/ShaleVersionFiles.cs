@@ -1,0 +1,3 @@
+using ShalePlugin.Core;
+
+namespace ShalePlugin.Upload;

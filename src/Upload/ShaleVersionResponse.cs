@@ -1,0 +1,3 @@
+using System.Net.Http;
+
+namespace ShalePlugin.Upload;
