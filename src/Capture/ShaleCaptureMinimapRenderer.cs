@@ -103,8 +103,8 @@ namespace ShalePlugin.Capture
                 viewport.ChangeToParallelProjection(true);
                 viewport.SetCameraLocation(
                     new Point3d(bounds.Center.X, bounds.Center.Y, ComputeCameraHeight(bounds)),
-                    setProjection: false);
-                viewport.SetCameraDirection(-Vector3d.ZAxis, setProjection: false);
+                    false);
+                viewport.SetCameraDirection(-Vector3d.ZAxis, false);
                 // Y up makes world +Y point up in the image.
                 viewport.CameraUp = Vector3d.YAxis;
                 viewport.ZoomBoundingBox(bounds);
@@ -126,7 +126,7 @@ namespace ShalePlugin.Capture
             {
                 // Restores in the reverse order of the changes: camera, then layer, then render
                 // settings.
-                viewport.SetViewProjection(originalInfo, setProjection: false);
+                viewport.SetViewProjection(originalInfo, false);
                 if (camerasLayer != null && camerasWereVisible.HasValue)
                 {
                     camerasLayer.IsVisible = camerasWereVisible.Value;

@@ -438,7 +438,7 @@ public static class ShaleStyle
                 items,
                 width => ShaleFlowColumns.Fit(width, minItemWidth, spacing, columnOptions),
                 columns => BuildGrid(items, columns, spacing),
-                fallback: columnOptions.Max());
+                initialMode: columnOptions.Max());
 
         // Lays out a label, a field and an optional trailing control on one
         // row, moving the field onto its own row underneath once the panel is
@@ -463,7 +463,7 @@ public static class ShaleStyle
                 stacked => stacked == 1
                     ? BuildStackedRow(label, field, trailing, spacing)
                     : BuildInlineRow(label, field, trailing, spacing),
-                fallback: 0);
+                initialMode: 0);
         }
 
         /// <summary>

@@ -127,7 +127,8 @@ public class ShaleModelExportRunner {
     var uploadResult = await _versionUpload.UploadAsync(
       serverUrl, token, assetId, versionId,
       new[] { (fileName, glbBytes) },
-      ShaleVersionFiles.Model(fileName, contentHash));
+      ShaleVersionFiles.Model(fileName, contentHash),
+      CancellationToken.None);
 
     if (!uploadResult.Success)
       return ShaleModelExportEntryResult.Fail(

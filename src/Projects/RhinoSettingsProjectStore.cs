@@ -15,7 +15,7 @@ public class RhinoSettingsProjectStore : IShaleProjectStore
     public RhinoSettingsProjectStore(Rhino.PlugIns.PlugIn plugin)
     {
         // Kept in the plugin's "Project" settings section.
-        _settings = ShalePlugin.Core.ShaleSettingsSection.GetOrCreate(plugin, SectionKey);
+        _settings = global::ShalePlugin.Core.ShaleSettingsSection.GetOrCreate(plugin, SectionKey);
     }
 
     public ShaleProjectSelection Load()

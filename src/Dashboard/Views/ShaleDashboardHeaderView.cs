@@ -66,7 +66,8 @@ namespace ShalePlugin.Dashboard.Views
                     row.Cells.Add(helpButton);
                     row.Cells.Add(signOutButton);
                     return new TableLayout { Spacing = new Size(10, 0), Rows = { row } };
-                });
+                },
+                initialMode: 0);
 
             // Fill both labels once before subscribing; only the breadcrumb is refreshed by
             // session events afterwards.

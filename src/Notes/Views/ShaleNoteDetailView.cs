@@ -5,8 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Eto.Drawing;
 using Eto.Forms;
-using ShalePlugin.Auth;
-using ShalePlugin.Core;
+using global::ShalePlugin.Auth;
+using global::ShalePlugin.Core;
 
 /// <summary>
 /// Subscribes to the shared session's events in the constructor and detaches them only in Dispose,

@@ -25,7 +25,7 @@ public class ShaleProjectView : Panel
     private static readonly Color BreadcrumbMuted = Color.FromRgb(0xA9A9A9);
     private static readonly Color PagerBg = Color.FromRgb(0x2B2A29);
 
-    private readonly ShalePlugin.Projects.ShaleAssetThumbnailCache _thumbnailCache;
+    private readonly global::ShalePlugin.Projects.ShaleAssetThumbnailCache _thumbnailCache;
     private readonly ShaleAssetCardRowLayout _cardRowLayout;
 
     private readonly DropDown _workspaceCombo;
@@ -52,7 +52,7 @@ public class ShaleProjectView : Panel
         // Full width is used until the first SizeChanged fits the cards to the panel.
         _cardWidth = CardWidthPx;
         BackgroundColor = ShaleStyle.Colors.Background;
-        _thumbnailCache = new ShalePlugin.Projects.ShaleAssetThumbnailCache(new HttpClient());
+        _thumbnailCache = new global::ShalePlugin.Projects.ShaleAssetThumbnailCache(new HttpClient());
         _workspaceCombo = new DropDown
         {
             ItemTextBinding = Binding.Property<ShaleOrganisation, string>(o => o.Name),

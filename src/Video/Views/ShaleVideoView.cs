@@ -329,7 +329,7 @@ namespace ShalePlugin.Video.Views
         {
             var labelControl = ShaleStyle.Labels.Muted(label);
             labelControl.Width = LabelColumnWidth;
-            return ShaleStyle.Layouts.MakeStackingRow(this, SectionBodyInset, StackRowsBelowWidth, labelControl, control, verticalSpacing: 12);
+            return ShaleStyle.Layouts.MakeStackingRow(this, SectionBodyInset, StackRowsBelowWidth, labelControl, control, spacing: 12);
         }
 
         /// <summary>
