@@ -1,0 +1,38 @@
+using Eto.Forms;
+
+namespace ShalePlugin.Tests.Support;
+
+/// <summary>
+/// One Eto (Gtk) application for the whole test run, its loop on a thread of its own, as Rhino's
+/// UI thread; views are built and driven through Run.
+/// </summary>
+public static class EtoUi
+{
+    private static readonly Lazy<Application> App = new(Start);
+
+    public static T Run<T>(Func<T> work) => App.Value.Invoke(work);
+
+    public static void Run(Action work) => App.Value.Invoke(work);
+
+    /// <summary>Lets queued UI work (AsyncInvoke, timers) run before the test goes on.</summary>
+    public static void Settle(int milliseconds = 100)
+    {
+        Thread.Sleep(milliseconds);
+        Run(() => { });
+    }
+
+    private static Application Start()
+    {
+        Application app = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            app = new Application(Eto.Platforms.Gtk);
+            app.Initialized += (_, _) => ready.Set();
+            app.Run();
+        }) { IsBackground = true };
+        thread.Start();
+        ready.Wait();
+        return app;
+    }
+}

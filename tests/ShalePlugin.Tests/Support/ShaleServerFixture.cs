@@ -1,0 +1,107 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using ShalePlugin.Auth;
+
+namespace ShalePlugin.Tests.Support;
+
+/// <summary>
+/// The Shale server stand-in, started as its own process on a free loopback port with the seed
+/// file, for one test class.
+/// </summary>
+public class ShaleServerFixture : IDisposable
+{
+    private readonly Process _process;
+
+    public ShaleServerFixture() : this(new Dictionary<string, string>())
+    {
+    }
+
+    protected ShaleServerFixture(IDictionary<string, string> environment)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+
+        var startInfo = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var argument in new[] { "ShaleServer.dll", Url, "shale-seed.json" }) startInfo.ArgumentList.Add(argument);
+        foreach (var (key, value) in environment) startInfo.Environment[key] = value;
+        _process = Process.Start(startInfo)!;
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                break;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline && !_process.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public string Url { get; }
+
+    /// <summary>
+    /// A session signed in through the real browser flow against this server, the test following
+    /// the login URL as the browser would; its saved credentials go to a file of its own.
+    /// </summary>
+    public async Task<ShaleSession> SignInAsync(string credentialsPath = null)
+    {
+        credentialsPath ??= Path.Combine(Path.GetTempPath(), "shale-test-" + Guid.NewGuid().ToString("N"), "credentials.dat");
+        var session = new ShaleSession(
+            new ShaleHttpAuthBackend(new HttpClient()),
+            new ShaleFileCredentialStore(credentialsPath, new MemoryCredentialStore(), _ => { }),
+            () => new ShaleLoopbackListener(),
+            Browser.Open);
+        Environment.SetEnvironmentVariable(ShaleSession.ServerUrlVariable, Url);
+        var (success, error) = await session.LoginAsync();
+        if (!success) throw new InvalidOperationException(error);
+        return session;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.Dispose();
+    }
+}
+
+/// <summary>Plays the web browser: fetches a URL and follows its redirects.</summary>
+public static class Browser
+{
+    private static readonly HttpClient Client = new();
+
+    public static void Open(string url) => _ = Client.GetAsync(url);
+}
+
+/// <summary>The legacy settings store, in memory.</summary>
+public class MemoryCredentialStore : IShaleCredentialStore
+{
+    public ShaleCredentials Saved { get; set; } = new();
+    public bool DeveloperMode { get; set; }
+
+    public ShaleCredentials Load() => Saved;
+
+    public void Save(ShaleCredentials credentials) => Saved = credentials;
+
+    public void Clear() => Saved = new ShaleCredentials();
+
+    public bool LoadDeveloperMode() => DeveloperMode;
+
+    public void SaveDeveloperMode(bool developerMode) => DeveloperMode = developerMode;
+}
