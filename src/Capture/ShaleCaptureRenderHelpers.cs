@@ -17,7 +17,12 @@ public static class ShaleCubeToEquirectStitcher
 {
     public static void Stitch(byte[][] faceRgba, int faceSize, byte[] equirectRgba, int equirectWidth, int equirectHeight) => throw new NotImplementedException();
 
-    public static Vector3d WebDirectionToRhino(ShaleVector3 webDirection) => throw new NotImplementedException();
+    /// <summary>
+    /// The viewer's frame is Y-down with the image centre at +X; Rhino's is Z-up: the top of the
+    /// panorama maps to +Z. Rays, stitching and note markers all use this one mapping.
+    /// </summary>
+    public static Vector3d WebDirectionToRhino(ShaleVector3 webDirection) =>
+        new Vector3d(webDirection.X, webDirection.Z, -webDirection.Y);
 }
 
 public static class ShaleRhinoRenderCapture
@@ -25,13 +30,4 @@ public static class ShaleRhinoRenderCapture
     public static ShaleRgbaImage RenderActiveView() => throw new NotImplementedException();
 
     public static void SettleAfterRenderCommand() => throw new NotImplementedException();
-}
-
-public static class ShaleSceneMeshCollector
-{
-    public static IEnumerable<Mesh> GetConcreteMeshesRecursive(RhinoObject obj) => throw new NotImplementedException();
-
-    public static Mesh CollectVisibleMeshes(RhinoDoc doc) => throw new NotImplementedException();
-
-    public static ShaleRaycastHit? RaycastMesh(Mesh mesh, Ray3d ray) => throw new NotImplementedException();
 }
