@@ -11,6 +11,7 @@ namespace ShalePlugin.Tests.Support;
 /// </summary>
 public class ShaleServerFixture : IDisposable
 {
+    private static readonly SemaphoreSlim SignInGate = new(1);
     private readonly Process _process;
 
     public ShaleServerFixture() : this(new Dictionary<string, string>())
@@ -68,10 +69,19 @@ public class ShaleServerFixture : IDisposable
             new ShaleFileCredentialStore(credentialsPath, new MemoryCredentialStore(), _ => { }),
             () => new ShaleLoopbackListener(),
             Browser.Open);
-        Environment.SetEnvironmentVariable(ShaleSession.ServerUrlVariable, Url);
-        var (success, error) = await session.LoginAsync();
-        if (!success) throw new InvalidOperationException(error);
-        return session;
+        // The server comes from one process-wide setting, so sign-ins to different servers take turns.
+        await SignInGate.WaitAsync();
+        try
+        {
+            Environment.SetEnvironmentVariable(ShaleSession.ServerUrlVariable, Url);
+            var (success, error) = await session.LoginAsync();
+            if (!success) throw new InvalidOperationException(error);
+            return session;
+        }
+        finally
+        {
+            SignInGate.Release();
+        }
     }
 
     public void Dispose()
