@@ -80,7 +80,7 @@ namespace ShalePlugin.Auth
                     }
                     client = await acceptTask;
                 }
-                catch (Exception ex) when (ex is ObjectDisposedException or SocketException)
+                catch (Exception ex) when (ex is ObjectDisposedException or SocketException or InvalidOperationException)
                 {
                     return ShaleLoopbackRequest.Ignored;
                 }

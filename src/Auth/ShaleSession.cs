@@ -77,7 +77,7 @@ namespace ShalePlugin.Auth
                 var request = await listener.WaitForTicketAsync(ShaleLoopbackListener.DefaultTimeout);
                 if (request.Outcome == ShaleLoopbackOutcome.Failed)
                 {
-                    return (false, request.Error);
+                    return (false, "Sign-in failed: " + request.Error);
                 }
                 if (request.Outcome != ShaleLoopbackOutcome.Ticket)
                 {

@@ -40,6 +40,28 @@ namespace Rhino.Display
 
         public Vector3d CameraUp { get; set; } = Vector3d.ZAxis;
 
+        /// <summary>The camera's right direction, unit length: the view direction crossed with the up direction.</summary>
+        public Vector3d CameraX
+        {
+            get
+            {
+                var x = Vector3d.CrossProduct(CameraDirection, CameraUp);
+                x.Unitize();
+                return x;
+            }
+        }
+
+        /// <summary>The camera's up direction square to the view, unit length.</summary>
+        public Vector3d CameraY
+        {
+            get
+            {
+                var y = Vector3d.CrossProduct(CameraX, CameraDirection);
+                y.Unitize();
+                return y;
+            }
+        }
+
         public double Camera35mmLensLength { get; set; } = 50;
 
         public bool IsPerspectiveProjection { get; private set; } = true;
@@ -142,7 +164,7 @@ namespace Rhino.Display
             {
                 try
                 {
-                    conduit.DrawForeground(new DrawEventArgs(new DisplayPipeline()));
+                    conduit.DrawForeground(new DrawEventArgs(new DisplayPipeline(), view.ActiveViewport));
                 }
                 catch (Exception ex)
                 {
@@ -154,12 +176,15 @@ namespace Rhino.Display
 
     public class DrawEventArgs : EventArgs
     {
-        internal DrawEventArgs(DisplayPipeline display)
+        internal DrawEventArgs(DisplayPipeline display, RhinoViewport viewport)
         {
             Display = display;
+            Viewport = viewport;
         }
 
         public DisplayPipeline Display { get; }
+
+        public RhinoViewport Viewport { get; }
     }
 
     public enum PointStyle
@@ -182,6 +207,10 @@ namespace Rhino.Display
         }
 
         public void DrawLine(Point3d from, Point3d to, System.Drawing.Color color, int thickness)
+        {
+        }
+
+        public void Draw3dText(string text, System.Drawing.Color color, Plane textPlane, double height, string fontface)
         {
         }
     }

@@ -34,6 +34,9 @@ namespace Rhino.DocObjects
         internal bool Selected;
         internal bool Deleted;
 
+        /// <summary>Rhino's meshes of breps, extrusions and SubDs; the stand-in has none of those, so this is empty.</summary>
+        public Mesh[] GetMeshes(MeshType meshType) => Array.Empty<Mesh>();
+
         internal ObjectType ObjectType => Geometry switch
         {
             Rhino.Geometry.Point => ObjectType.Point,
@@ -293,6 +296,9 @@ namespace Rhino.DocObjects.Tables
         internal LayerTable()
         {
         }
+
+        /// <summary>A copy of the layer; changes take effect through <see cref="Modify"/>.</summary>
+        public Layer this[int index] => _layers[index].Copy();
 
         /// <summary>A copy of the layer with exactly this name; changes take effect through <see cref="Modify"/>.</summary>
         public Layer FindName(string layerName) => _layers.FirstOrDefault(l => l.Name == layerName)?.Copy();

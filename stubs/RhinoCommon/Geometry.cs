@@ -108,6 +108,21 @@ namespace Rhino.Geometry
         public Point3d PointAt(double t) => Position + (Direction * t);
     }
 
+    /// <summary>A plane through an origin, spanned by the two directions as given.</summary>
+    public struct Plane
+    {
+        public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
+        {
+            Origin = origin;
+            XAxis = xDirection;
+            YAxis = yDirection;
+        }
+
+        public Point3d Origin { get; }
+        public Vector3d XAxis { get; }
+        public Vector3d YAxis { get; }
+    }
+
     public struct Interval
     {
         public Interval(double t0, double t1)
@@ -473,6 +488,13 @@ namespace Rhino.Geometry
 
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
+    }
+
+    public enum MeshType
+    {
+        Default = 0,
+        Render = 1,
+        Analysis = 2,
     }
 
     public class Mesh : GeometryBase

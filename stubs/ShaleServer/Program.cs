@@ -20,7 +20,13 @@ var signedStorage = Environment.GetEnvironmentVariable("SHALE_STORAGE_SIGNED") =
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, listenPort));
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, listenPort);
+    // An upload form is as large as the file it carries (a video, a model): no size cap.
+    kestrel.Limits.MaxRequestBodySize = null;
+});
+builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(form => form.MultipartBodyLengthLimit = long.MaxValue);
 var app = builder.Build();
 
 // One request at a time, so the handlers share the store without locks.

@@ -1571,7 +1571,9 @@ public class ShaleCaptureView : Panel
         continue;
       }
 
-      markers.Add(new ShaleCaptureMarker(tag.MarkerId, obj.Id, tag.Name, point.Location));
+      markers.Add(new ShaleCaptureMarker(tag.MarkerId, obj.Id, tag.Name, point.Location,
+        tag.GroupId, tag.GroupType, tag.GroupName, tag.IndiceU, tag.IndiceV, tag.IndiceW,
+        tag.GroupDimensionU, tag.GroupDimensionV, tag.GroupDimensionW));
     }
 
     ShaleCaptureSession.Instance.SetMarkers(markers);
