@@ -88,7 +88,10 @@ public class NotesTests : IClassFixture<ShaleServerFixture>
     public async Task ACameraNoteSitsWhereItsRayMeetsTheSceneAndAModelNoteAtItsTaggedObjectsBox()
     {
         var tab = await NotesTab.OpenAsync(_server);
+        // A document of its own; the host's stays the active one, which other tests' views read.
+        var active = RhinoDoc.ActiveDoc;
         var doc = RhinoDoc.Create();
+        RhinoDoc.ActiveDoc = active;
         // The wall is a block placed 5 units along X; a pane on a hidden layer stands in front of it.
         var wall = Quad(new Point3d(0, -2, 0), new Point3d(0, 2, 0), new Point3d(0, 2, 4), new Point3d(0, -2, 4));
         var block = doc.InstanceDefinitions.Add("Wall", "", Point3d.Origin, new GeometryBase[] { wall }, new[] { new ObjectAttributes() });

@@ -10,6 +10,13 @@ public static class EtoUi
 {
     private static readonly Lazy<Application> App = new(Start);
 
+    /// <summary>
+    /// Eto keeps its platform per thread, taken on a thread's first look; in Rhino the platform is
+    /// there before any plug-in code runs, so here it is set before any test runs.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void SetPlatformBeforeAnyTest() => Eto.Platform.Initialize(new Eto.GtkSharp.Platform());
+
     public static T Run<T>(Func<T> work) => App.Value.Invoke(work);
 
     public static void Run(Action work) => App.Value.Invoke(work);
@@ -27,7 +34,7 @@ public static class EtoUi
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            app = new Application(Eto.Platforms.Gtk);
+            app = new Application(Eto.Platform.Instance);
             app.Initialized += (_, _) => ready.Set();
             app.Run();
         }) { IsBackground = true };
