@@ -128,32 +128,33 @@ public static class ShaleCubeToEquirectStitcher
 public static class ShaleRhinoRenderCapture
 {
     /// <summary>
-    /// The active view at <c>doc.RenderSettings.ImageSize</c>, captured as the render output;
-    /// null when there is no active view or the capture fails.
+    /// The current render engine's image of the active view at <c>doc.RenderSettings.ImageSize</c>:
+    /// the render command renders it, and its render window is saved to a file and read back. Null
+    /// when the render or the save fails.
     /// </summary>
     public static ShaleRgbaImage RenderActiveView()
     {
-        var doc = RhinoDoc.ActiveDoc;
-        var view = doc?.Views.ActiveView;
-        if (view == null)
+        var path = Path.Combine(Path.GetTempPath(), $"shale-render-{Guid.NewGuid():N}.png");
+        try
         {
-            return null;
+            if (!RhinoApp.RunScript("_-Render", false)
+                || !RhinoApp.RunScript($"_-SaveRenderWindowAs \"{path}\"", false)
+                || !File.Exists(path))
+            {
+                return null;
+            }
+            return ShaleImageCodec.DecodeFile(path);
         }
-
-        var size = doc.RenderSettings.ImageSize;
-        var bitmap = new ViewCapture
+        finally
         {
-            Width = size.Width,
-            Height = size.Height,
-            ScaleScreenItems = false,
-            DrawAxes = false,
-            DrawGrid = false,
-            DrawGridAxes = false,
-            TransparentBackground = false
-        }.CaptureToBitmap(view);
-        return bitmap == null ? null : ShaleImageCodec.FromRhinoBitmap(bitmap);
+            File.Delete(path);
+        }
     }
 
-    /// <summary>Lets Rhino finish redrawing the restored view before the next step.</summary>
-    public static void SettleAfterRenderCommand() => RhinoApp.Wait();
+    /// <summary>Closes the render window and lets Rhino redraw the restored view.</summary>
+    public static void SettleAfterRenderCommand()
+    {
+        RhinoApp.RunScript("_-CloseRenderWindow", false);
+        RhinoApp.Wait();
+    }
 }
