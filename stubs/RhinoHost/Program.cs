@@ -28,7 +28,7 @@ public static class Program
     public static void Main(string[] args)
     {
         var app = new Application(Eto.Platforms.Gtk);
-        var dock = new Panel { Width = 440 };
+        var dock = new Panel { Width = 520 };
         var window = new Form
         {
             Title = "Rhino (stand-in)",
