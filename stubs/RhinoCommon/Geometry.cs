@@ -486,7 +486,6 @@ namespace Rhino.Geometry
         /// <summary>Equal to C for a triangle.</summary>
         public int D { get; set; }
 
-        public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
     }
 

@@ -264,15 +264,4 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
             Doc.Objects.Add(mesh, new ObjectAttributes { Name = name });
         }
     }
-
-    private sealed class MemoryProjectStore : IShaleProjectStore
-    {
-        private ShaleProjectSelection _selection = new();
-
-        public ShaleProjectSelection Load() => _selection;
-
-        public void Save(ShaleProjectSelection selection) => _selection = selection;
-
-        public void Clear() => _selection = new ShaleProjectSelection();
-    }
 }

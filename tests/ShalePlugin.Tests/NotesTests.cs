@@ -216,15 +216,4 @@ public class NotesTests : IClassFixture<ShaleServerFixture>
             (await new ShaleHttpNoteBackend(new HttpClient()).FetchNotesAsync(Auth.Credentials.ServerUrl, Auth.Credentials.SessionId, Projects.ActiveAsset.Id))
             .Notes.Single(n => n.Id == noteId);
     }
-
-    private sealed class MemoryProjectStore : IShaleProjectStore
-    {
-        private ShaleProjectSelection _selection = new();
-
-        public ShaleProjectSelection Load() => _selection;
-
-        public void Save(ShaleProjectSelection selection) => _selection = selection;
-
-        public void Clear() => _selection = new ShaleProjectSelection();
-    }
 }

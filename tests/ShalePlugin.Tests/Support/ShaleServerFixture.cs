@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using ShalePlugin.Auth;
+using ShalePlugin.Projects;
 
 namespace ShalePlugin.Tests.Support;
 
@@ -114,4 +115,16 @@ public class MemoryCredentialStore : IShaleCredentialStore
     public bool LoadDeveloperMode() => DeveloperMode;
 
     public void SaveDeveloperMode(bool developerMode) => DeveloperMode = developerMode;
+}
+
+/// <summary>The chosen workspace, project and asset, in memory.</summary>
+public class MemoryProjectStore : IShaleProjectStore
+{
+    private ShaleProjectSelection _selection = new();
+
+    public ShaleProjectSelection Load() => _selection;
+
+    public void Save(ShaleProjectSelection selection) => _selection = selection;
+
+    public void Clear() => _selection = new ShaleProjectSelection();
 }
