@@ -14,11 +14,6 @@ public static class ShaleExrWriter
     /// </summary>
     public static void WriteRgbHalf(Stream stream, int width, int height, float[] rgb)
     {
-        if (rgb.Length != width * height * 3)
-        {
-            throw new ArgumentException("rgb length must be width*height*3.", nameof(rgb));
-        }
-
         var writer = new BinaryWriter(stream);
         writer.Write(20000630);
         writer.Write(2);

@@ -75,6 +75,7 @@ public class ShaleHttpNoteBackend : IShaleNoteBackend
             SceneObjectName = ShaleHttpClient.GetStringOrEmpty(element, "scene_object_name"),
             NodeId = ShaleHttpClient.GetStringOrEmpty(element, "node_id"),
             CaptureGroupId = ShaleHttpClient.GetStringOrEmpty(element, "capture_group_id"),
+            IsLegacy = element.TryGetProperty("is_legacy", out var isLegacy) && isLegacy.ValueKind == JsonValueKind.True,
             AssetVersion = ShaleNoteVersion.ParseAssetVersion(
                 element.TryGetProperty("meta_data", out var metaData) ? metaData : default),
             RawJson = element.GetRawText(),

@@ -178,7 +178,7 @@ public class ShaleNoteMarkerSession
         return markers;
     }
 
-    public static IReadOnlyList<ShaleTaggedMeshSummary> CollectTaggedMeshSummaries(RhinoDoc doc)
+    private static IReadOnlyList<ShaleTaggedMeshSummary> CollectTaggedMeshSummaries(RhinoDoc doc)
     {
         var summaries = new List<ShaleTaggedMeshSummary>();
         foreach (var obj in doc.Objects.GetObjectList(Rhino.DocObjects.ObjectType.AnyObject))

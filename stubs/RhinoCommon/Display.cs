@@ -189,9 +189,6 @@ namespace Rhino.Display
 
     public enum PointStyle
     {
-        Simple = 1,
-        ControlPoint = 2,
-        RoundControlPoint = 3,
         RoundSimple = 5,
     }
 

@@ -162,12 +162,9 @@ namespace Rhino.DocObjects
 
     public class RhinoObjectEventArgs : EventArgs
     {
-        internal RhinoObjectEventArgs(Guid objectId)
+        internal RhinoObjectEventArgs()
         {
-            ObjectId = objectId;
         }
-
-        public Guid ObjectId { get; }
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs

@@ -64,7 +64,6 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new(1, 0, 0);
         public static Vector3d YAxis => new(0, 1, 0);
         public static Vector3d ZAxis => new(0, 0, 1);
-        public static Vector3d Zero => new(0, 0, 0);
         public static Vector3d Unset => new(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
 
         public double Length => Math.Sqrt((X * X) + (Y * Y) + (Z * Z));
@@ -113,14 +112,7 @@ namespace Rhino.Geometry
     {
         public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
         {
-            Origin = origin;
-            XAxis = xDirection;
-            YAxis = yDirection;
         }
-
-        public Point3d Origin { get; }
-        public Vector3d XAxis { get; }
-        public Vector3d YAxis { get; }
     }
 
     public struct Interval
@@ -304,8 +296,6 @@ namespace Rhino.Geometry
     public enum CurveKnotStyle
     {
         Uniform = 0,
-        Chord = 1,
-        ChordSquareRoot = 2,
     }
 
     /// <summary>
@@ -491,9 +481,7 @@ namespace Rhino.Geometry
 
     public enum MeshType
     {
-        Default = 0,
         Render = 1,
-        Analysis = 2,
     }
 
     public class Mesh : GeometryBase

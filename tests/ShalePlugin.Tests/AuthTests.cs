@@ -17,12 +17,6 @@ public class AuthTests : IClassFixture<ShaleServerFixture>
 
     private readonly ShaleServerFixture _server;
 
-    static AuthTests()
-    {
-        // The shared session opens the default browser: the browser stand-in, copied next to the tests.
-        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + ":" + Environment.GetEnvironmentVariable("PATH"));
-    }
-
     public AuthTests(ShaleServerFixture server)
     {
         _server = server;
@@ -114,11 +108,9 @@ public class AuthTests : IClassFixture<ShaleServerFixture>
     [InlineData("command")]
     public async Task SignOutEndsTheSessionOnTheServerAndForgetsIt(string way)
     {
-        _ = PluginHost.Instance;
-        Environment.SetEnvironmentVariable(ShaleSession.ServerUrlVariable, _server.Url);
+        // The plug-in's own sign-in; its projects have loaded before the sign-out.
+        await _server.SignInPluginAsync("Ada Lovelace's Workspace");
         var shared = ShaleSession.Instance;
-        var (success, error) = await shared.LoginAsync();
-        Assert.True(success, error);
         var sessionId = shared.Credentials.SessionId;
 
         if (way == "header")

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -7,6 +8,7 @@ using ShalePlugin.Auth;
 using ShalePlugin.Capture;
 using ShalePlugin.Capture.Views;
 using ShalePlugin.Core;
+using ShalePlugin.Dashboard;
 using ShalePlugin.Model;
 using ShalePlugin.Projects;
 using ShalePlugin.Tests.Support;
@@ -16,12 +18,11 @@ using Xunit;
 namespace ShalePlugin.Tests;
 
 /// <summary>
-/// The Capture tab's jobs through the plug-in's own classes, joined as ShaleCaptureView joins them,
-/// then the rules the export rests on.
+/// The Capture tab's jobs through its own view, ShaleCaptureView, signed in to the server, then the
+/// rules the export rests on.
 /// </summary>
 public class CaptureTests : IClassFixture<ShaleServerFixture>
 {
-    private static readonly ShaleCaptureResolution Resolution = ShaleCaptureResolution.Res2K;
     private readonly ShaleServerFixture _server;
 
     public CaptureTests(ShaleServerFixture server)
@@ -33,40 +34,37 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
     // ---- jobs ----
 
     [Fact]
-    public void CamerasAtViewportAndSelectionComeBackFromTheDocumentWithTheirRig()
+    public async Task CamerasAtViewportAndSelectionComeBackFromTheDocumentWithTheirRig()
     {
-        var (atViewport, atSelection, gridNode, cameraLocation, boxCentre, rigId) = EtoUi.Run(() =>
+        await _server.SignInPluginAsync("Studio North", "Harbour Pavilion", "Pavilion Interior");
+        var (added, cameraLocation, rig, restored) = EtoUi.Run(() =>
         {
             // The view reads the active document.
             var doc = RhinoDoc.ActiveDoc;
             var box = AddBox(doc, "SelectedBox", new Point3d(20, 20, 0), 2);
+            var view = new ShaleCaptureView();
+            var before = ShaleCaptureSession.Instance.CachedMarkers.ToList();
+            PressTile(view, "Camera at Viewport");
             doc.Objects.UnselectAll();
             doc.Objects.Select(box.Id);
-            var centre = doc.Objects.GetSelectedObjects(false, false).First().Geometry.GetBoundingBox(true).Center;
+            PressTile(view, "Camera at Selection");
             doc.Objects.UnselectAll();
-            var camera = doc.Views.ActiveView.ActiveViewport.CameraLocation;
-            var rig = Guid.NewGuid();
-            var ids = (
-                AddTaggedPoint(doc, camera, "Capture_A"),
-                AddTaggedPoint(doc, centre, "Capture_B"),
-                AddTaggedPoint(doc, new Point3d(1, 2, 3), "Grid_1_0_0", rig, ShaleCaptureGroupType.Grid, 1, 3));
-            // The view rebuilds the session from the document's tags when it is made.
+            PressTile(view, "Add Grid");
+            var markers = ShaleCaptureSession.Instance.CachedMarkers.Except(before).ToList();
+            // A new view rebuilds the session from the document's tags.
             _ = new ShaleCaptureView();
-            return (ids.Item1, ids.Item2, ids.Item3, camera, centre, rig);
+            return (markers, doc.Views.ActiveView.ActiveViewport.CameraLocation, ShaleCaptureSession.Instance.CachedGridRigs[^1],
+                ShaleCaptureSession.Instance.CachedMarkers.Select(Identity).ToList());
         });
 
-        var markers = ShaleCaptureSession.Instance.CachedMarkers;
-        var first = markers.Single(m => m.Id == atViewport);
-        Assert.Equal(cameraLocation, first.Position);
-        Assert.Null(first.GroupId);
-        Assert.Equal(boxCentre, markers.Single(m => m.Id == atSelection).Position);
-        Assert.Equal(new Point3d(21, 21, 1), boxCentre);
-        var node = markers.Single(m => m.Id == gridNode);
-        Assert.Equal(rigId, node.GroupId);
-        Assert.Equal(ShaleCaptureGroupType.Grid, node.GroupType);
-        Assert.Equal("Rig", node.GroupName);
-        Assert.Equal((1, 0, 0), (node.IndiceU, node.IndiceV, node.IndiceW));
-        Assert.Equal((3, 3, 1), (node.GroupDimensionU, node.GroupDimensionV, node.GroupDimensionW));
+        Assert.Equal(11, added.Count);
+        Assert.Equal((cameraLocation, null), (added[0].Position, added[0].GroupId));
+        Assert.Equal((new Point3d(21, 21, 1), null), (added[1].Position, added[1].GroupId));
+        var nodes = added.Skip(2).ToList();
+        Assert.All(nodes, n => Assert.Equal((rig.Id, ShaleCaptureGroupType.Grid, rig.Name, 3, 3, 1),
+            (n.GroupId.Value, n.GroupType.Value, n.GroupName, n.GroupDimensionU.Value, n.GroupDimensionV.Value, n.GroupDimensionW.Value)));
+        Assert.Equal(cameraLocation, nodes.Single(n => (n.IndiceU, n.IndiceV, n.IndiceW) == (1, 1, 0)).Position);
+        Assert.All(added, m => Assert.Contains(Identity(m), restored));
     }
 
     [Fact]
@@ -169,32 +167,33 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
     [InlineData(ShaleCaptureExportFormat.Jpg)]
     public async Task GridRigExportedAt2KLandsTheAssetsNextVersion(ShaleCaptureExportFormat format)
     {
-        var shale = await SignInAsync();
-        var (project, asset) = await FindAssetAsync(shale, "Harbour Pavilion", "Pavilion Interior", "environment");
-        var (_, model) = await FindAssetAsync(shale, "Harbour Pavilion", "Lounge Chair", "model");
-        var modelVersion = (await new ShaleHttpProjectBackend(new HttpClient()).GetVersionsAsync(shale.ServerUrl, shale.SessionId, model.Id)).Versions[0];
+        var projects = await _server.SignInPluginAsync("Studio North", "Harbour Pavilion", "Pavilion Interior");
+        var (project, asset) = (projects.ActiveProject, projects.ActiveAsset);
+        var model = (await projects.GetProjectAssetsAsync("model")).Single(a => a.Name == "Lounge Chair");
+        var modelVersion = (await projects.GetAssetVersionsAsync(model.Id))[0];
         var numberBefore = asset.LatestVersion;
-        var box = EtoUi.Run(() =>
+        var exported = NextLogLine("Export ");
+        var (view, box, rig) = EtoUi.Run(() =>
         {
-            var added = AddBox(PluginHost.Doc, "CaptureBox", new Point3d(-1, 4, 0), 2);
-            ShaleModelObjectTagger.WriteTag(PluginHost.Doc, added, new ShaleModelObjectTag(model.Id, modelVersion.Id, "hash"));
-            return added;
+            var doc = RhinoDoc.ActiveDoc;
+            var opened = OpenView(format);
+            PressTile(opened, "Add Grid");
+            Stepper(opened, "X").Value = 2;
+            Stepper(opened, "Y").Value = 1;
+            // In front of the grid's two nodes, which sit either side of the viewport's camera.
+            var added = AddBox(doc, "CaptureBox", doc.Views.ActiveView.ActiveViewport.CameraLocation + new Vector3d(-1, 4, -1), 2);
+            ShaleModelObjectTagger.WriteTag(doc, added, new ShaleModelObjectTag(model.Id, modelVersion.Id, "hash"));
+            ExportButton(opened).PerformClick();
+            return (opened, added, ShaleCaptureSession.Instance.CachedGridRigs[^1]);
         });
-        var markers = GridMarkers(2, 1, 1, new Point3d(0, 0, 1));
-        var resumeStore = new ShaleCaptureResumeStore(TempFolder());
 
-        var result = await EtoUi.Run(() => Runner(ShaleVersionUploader.Create(new HttpClient()), format, resumeStore)
-            .CaptureAllAsync(markers, asset, project.Name, shale.ServerUrl, shale.SessionId, project.Id, default, format));
+        var line = await exported;
+        var version = (await projects.GetAssetVersionsAsync(asset.Id)).Single(v => v.Number == numberBefore + 1);
+        Assert.Equal($"Export complete: 2 marker(s) uploaded (version {version.Id}).", line);
+        Assert.Equal(version.Number, asset.LatestVersion);
+        Assert.Null(new ShaleCaptureResumeStore().Load(asset.Id));
 
-        Assert.True(result.Success, result.Error);
-        Assert.Null(result.Warning);
-        Assert.Equal(numberBefore + 1, asset.LatestVersion);
-        Assert.Null(resumeStore.Load(asset.Id));
-        var version = (await new ShaleHttpProjectBackend(new HttpClient()).GetVersionsAsync(shale.ServerUrl, shale.SessionId, asset.Id))
-            .Versions.Single(v => v.Id == result.VersionId);
-        Assert.Equal(asset.LatestVersion, version.Number);
-
-        var storage = Storage(shale, asset, project, result.VersionId);
+        var storage = Storage(asset, project, version.Id);
         using var manifest = JsonDocument.Parse(await storage(version.Manifest));
         var root = manifest.RootElement;
         Assert.Equal((2048, 1024, 256, true), (root.GetProperty("capture").GetProperty("width").GetInt32(),
@@ -202,7 +201,7 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
             root.GetProperty("capture").GetProperty("cryptomatte").GetBoolean()));
         Assert.Equal(format.ToManifestString(), root.GetProperty("export").GetProperty("tileFormat").GetString());
         var grid = root.GetProperty("grids").EnumerateArray().Single();
-        Assert.Equal(("grid_0", "ShaleGrid_E", 2), (grid.GetProperty("path").GetString(), grid.GetProperty("name").GetString(),
+        Assert.Equal(("grid_0", rig.Name, 2), (grid.GetProperty("path").GetString(), grid.GetProperty("name").GetString(),
             grid.GetProperty("dimension").GetProperty("u").GetInt32()));
         AssertStartsWith(Jpeg, await storage($"grid_0/{grid.GetProperty("mapName").GetString()}"));
 
@@ -230,56 +229,74 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
         using var sceneGraph = JsonDocument.Parse(await storage(root.GetProperty("sceneGraphUrl").GetString()));
         Assert.Contains(sceneGraph.RootElement.GetProperty("graph").EnumerateArray(),
             n => n.GetProperty("name").GetString() == "CaptureBox" && n.GetProperty("hash").GetUInt32() == ShaleMurmurHash3.ObjectNode(box.Id));
-        var embeds = await new ShaleHttpProjectBackend(new HttpClient()).GetEmbeddedModelsAsync(shale.ServerUrl, shale.SessionId, asset.Id, result.VersionId);
-        Assert.Contains(embeds.Assets, a => a.Id == model.Id);
-        EtoUi.Run(() => PluginHost.Doc.Objects.Delete(box, true));
+        Assert.Contains(await projects.GetEmbeddedModelAssetsAsync(asset.Id), a => a.Id == model.Id);
+        EtoUi.Run(() =>
+        {
+            RhinoDoc.ActiveDoc.Objects.Delete(box, true);
+            view.ParentWindow.Close();
+        });
     }
 
     [Fact]
-    public async Task AnExportCancelledDuringUploadComesBackAsResumeAndCompletes()
+    public async Task AnExportCancelledDuringUploadIsDiscardedOrResumedFromTheRecoveryPanel()
     {
-        var shale = await SignInAsync();
-        var (project, asset) = await FindAssetAsync(shale, "Sketches", "Garden Room", "environment");
+        var projects = await _server.SignInPluginAsync("Ada Lovelace's Workspace", "Sketches", "Garden Room");
+        var (project, asset) = (projects.ActiveProject, projects.ActiveAsset);
         var numberBefore = asset.LatestVersion;
-        var resumeStore = new ShaleCaptureResumeStore(TempFolder());
-        var http = new HttpClient();
-        using var cancel = new CancellationTokenSource();
-        var poster = new ShaleHttpClient(http);
-        var uploader = new ShaleVersionUploader(new ShaleHttpVersionBackend(http), new ShaleLibUploadBodies(), async (url, body, type) =>
+        var resumeStore = new ShaleCaptureResumeStore();
+        var (view, export, resume, discard) = EtoUi.Run(() =>
         {
-            var status = await poster.PostUploadFormAsync(url, body, type);
-            cancel.Cancel();
-            return status;
+            var opened = OpenView(ShaleCaptureExportFormat.Jpg);
+            PressTile(opened, "Camera at Viewport");
+            return (opened, ExportButton(opened), Button(opened, "Resume Upload"), Button(opened, "Discard"));
         });
+        bool RecoveryShows() => EtoUi.Run(() => resume.Parents.OfType<Control>().TakeWhile(p => p != view).All(p => p.Visible));
 
-        var cancelled = await EtoUi.Run(() => Runner(uploader, ShaleCaptureExportFormat.Jpg, resumeStore)
-            .CaptureAllAsync(GridMarkers(1, 1, 1, new Point3d(0, 0, 1)), asset, project.Name, shale.ServerUrl, shale.SessionId, project.Id,
-                cancel.Token, ShaleCaptureExportFormat.Jpg));
+        async Task ExportAndCancelDuringUploadAsync()
+        {
+            var cancelled = NextLogLine("Export ");
+            string buttonWhileRunning = null;
+            EtoUi.Run(() =>
+            {
+                export.PerformClick();
+                // The render runs on the UI thread, so this second click comes at the export's first
+                // await, during the upload.
+                Application.Instance.AsyncInvoke(() =>
+                {
+                    buttonWhileRunning = export.Text;
+                    export.PerformClick();
+                });
+            });
+            Assert.Equal("Export cancelled (1 of 1 marker(s) completed).", await cancelled);
+            Assert.Equal("Cancel render", buttonWhileRunning);
+            Assert.Equal(ShaleCaptureResumeStage.UploadPending, resumeStore.Load(asset.Id).Stage);
+            Assert.True(RecoveryShows());
+            Assert.Equal(numberBefore, asset.LatestVersion);
+        }
 
-        Assert.True(cancelled.Cancelled);
-        Assert.Equal(numberBefore, asset.LatestVersion);
-        var state = resumeStore.Load(asset.Id);
-        Assert.Equal(ShaleCaptureResumeStage.UploadPending, state.Stage);
-        Assert.True(resumeStore.VerifyNodeFilesExist(state));
+        await ExportAndCancelDuringUploadAsync();
+        EtoUi.Run(discard.PerformClick);
 
-        // Resume, as the view runs it: nothing is rendered again.
-        var resumed = await new ShaleCaptureUploadRunner(
-                ShaleVersionUploader.Create(new HttpClient()),
-                _ => ShaleCaptureNodeResult.Fail("Resume does not render."),
-                _ => ShaleCaptureMinimapResult.Fail("Resume does not render."),
-                _ => ShaleCaptureCryptomatteFileResult.Fail("Resume does not render."),
-                () => Array.Empty<(Guid, string)>(),
-                resumeStore)
-            .ResumeUploadAsync(state, asset, shale.ServerUrl, shale.SessionId);
-
-        Assert.True(resumed.Success, resumed.Error);
-        Assert.Equal(state.VersionId, resumed.VersionId);
-        Assert.Equal(numberBefore + 1, asset.LatestVersion);
+        Assert.False(RecoveryShows());
         Assert.Null(resumeStore.Load(asset.Id));
-        var storage = Storage(shale, asset, project, state.VersionId);
+
+        await ExportAndCancelDuringUploadAsync();
+        var state = resumeStore.Load(asset.Id);
+        var resumed = NextLogLine("Resume ");
+        EtoUi.Run(resume.PerformClick);
+
+        // Resume uploads what was rendered before the cancel, under the same version, rendering
+        // nothing again.
+        Assert.Equal($"Resume complete (version {state.VersionId}).", await resumed);
+        var version = (await projects.GetAssetVersionsAsync(asset.Id)).Single(v => v.Id == state.VersionId);
+        Assert.Equal((numberBefore + 1, numberBefore + 1), (version.Number, asset.LatestVersion));
+        Assert.Null(resumeStore.Load(asset.Id));
+        Assert.False(RecoveryShows());
+        var storage = Storage(asset, project, state.VersionId);
         using var manifest = JsonDocument.Parse(await storage(state.ManifestFileName));
         var hash = manifest.RootElement.GetProperty("grids")[0].GetProperty("nodes")[0].GetProperty("tileHash").GetString();
         AssertStartsWith(Jpeg, await storage($"grid_0/0_0_0/256/{hash}_7_0.jpg"));
+        EtoUi.Run(view.ParentWindow.Close);
     }
 
     // ---- rules ----
@@ -437,7 +454,7 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
     }
 
     [Fact]
-    public async Task ResumeStateRoundTripsAndOnlyAFinishedRenderCanBeResumedOrDiscarded()
+    public async Task ResumeStateRoundTripsAndOnlyAFinishedRenderCanBeResumed()
     {
         var root = TempFolder();
         var store = new ShaleCaptureResumeStore(root);
@@ -468,72 +485,72 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
         Assert.False(store.VerifyNodeFilesExist(state));
         store.StageFile(asset.Id, "spline_0/0/h_node.jpg", [1]);
         Assert.True(store.VerifyNodeFilesExist(store.Load(asset.Id)));
-
-        // Discard.
-        store.Delete(asset.Id);
-        Assert.Null(store.Load(asset.Id));
     }
 
-    // ---- the view's joins, and helpers ----
+    // ---- driving the view, and helpers ----
 
-    private static ShaleCaptureUploadRunner Runner(IShaleVersionUpload upload, ShaleCaptureExportFormat format, ShaleCaptureResumeStore resumeStore)
+    /// <summary>
+    /// The Capture tab's view, shown in a window (PerformClick does nothing on a button not shown),
+    /// at 2K in the given format. Markers left in the document by earlier tests come back selected
+    /// with it, so they are deselected: only what the test adds is exported. An export first
+    /// exports the models marked in the Model tab, so entries other tests left there are cleared.
+    /// </summary>
+    private static ShaleCaptureView OpenView(ShaleCaptureExportFormat format)
     {
-        var doc = PluginHost.Doc;
-        var (width, height) = Resolution.GetPixelDimensions();
-        return new ShaleCaptureUploadRunner(
-            upload,
-            marker =>
-            {
-                var faces = ShaleCubeFaceRenderer.CaptureSixFaces(doc, marker.Position, height);
-                var equirect = new byte[width * height * 4];
-                ShaleCubeToEquirectStitcher.Stitch(faces.Select(f => f.Pixels).ToArray(), height, equirect, width, height);
-                var files = ShaleCaptureTiler.BuildTileSetPreferringShaleLib(equirect, width, height, format,
-                    format == ShaleCaptureExportFormat.Ktx2 ? ShaleKtxEncoder.ResolveExePath() : null, out var tileHash);
-                return ShaleCaptureNodeResult.Ok(tileHash, files, width, height, width / 8);
-            },
-            markers =>
-            {
-                var positions = markers.Select(m => m.Position).ToList();
-                var jpg = ShaleImageCodec.EncodeJpeg(ShaleCaptureMinimapRenderer.CaptureMinimap(doc, positions));
-                return ShaleCaptureMinimapResult.Ok(ShaleHash.ContentHash(jpg) + "_minimap.jpg", jpg, ShaleCaptureMinimapRenderer.ComputePaddedBounds(positions));
-            },
-            marker =>
-            {
-                var render = ShaleCaptureCryptomatteRenderer.Render(doc, marker.Position, width, height);
-                using var stream = new MemoryStream();
-                ShaleCryptomatteExrWriter.Write(stream, width, height, render.HashR, render.CoverageG,
-                    ShaleCaptureCryptomatteManifest.BuildHashNameManifestJson(render.Manifest));
-                return ShaleCaptureCryptomatteFileResult.Ok(stream.ToArray(), render.Manifest);
-            },
-            () => doc.Objects.GetObjectList(ObjectType.AnyObject).Select(o => (o.Id, ShaleModelObjectTagger.ReadTag(o).VersionId)).ToList(),
-            resumeStore);
+        var view = new ShaleCaptureView();
+        new Form { Content = view }.Show();
+        foreach (var marker in ShaleCaptureSession.Instance.CachedMarkers.ToList()) ShaleCaptureSession.Instance.SetSelected(marker.Id, false);
+        ShaleModelExportSession.Instance.Clear();
+        Choose(view, ShaleCaptureResolution.Res2K);
+        Choose(view, format);
+        return view;
     }
 
-    private static List<ShaleCaptureMarker> GridMarkers(int x, int y, int z, Point3d anchor)
+    private static void Choose(ShaleCaptureView view, object value) =>
+        view.Children.OfType<DropDown>().Single(d => d.DataStore.Contains(value)).SelectedValue = value;
+
+    private static NumericStepper Stepper(ShaleCaptureView view, string label) =>
+        view.Children.OfType<Label>().Single(l => l.Text == label).Parent.Children.OfType<NumericStepper>().Single();
+
+    private static Button Button(ShaleCaptureView view, string text) => view.Children.OfType<Button>().Single(b => b.Text == text);
+
+    /// <summary>The footer's button, "Export Version: n" until it runs.</summary>
+    private static Button ExportButton(ShaleCaptureView view) => view.Children.OfType<Button>().Single(b => b.Text.StartsWith("Export"));
+
+    /// <summary>
+    /// Clicks a create tile as the platform does: a mouse up on the tile's card, the frame around
+    /// the inner panel that holds its title.
+    /// </summary>
+    private static void PressTile(ShaleCaptureView view, string title)
     {
-        var rigId = Guid.NewGuid();
-        return ShaleCaptureGridRigBuilder.ApplyAnchorTransform(ShaleCaptureGridRigBuilder.ComputeNodeOffsets(x, y, z, 2), Transform.Translation(anchor - Point3d.Origin))
-            .Select(n => new ShaleCaptureMarker(Guid.NewGuid(), Guid.NewGuid(), $"ShaleGrid_E_{n.U}_{n.V}_{n.W}", n.WorldPosition,
-                rigId, ShaleCaptureGroupType.Grid, "ShaleGrid_E", n.U, n.V, n.W, x, y, z))
-            .ToList();
+        var card = view.Children.OfType<Label>().Single(l => l.Text == title).Parents.OfType<Panel>().ElementAt(1);
+        ((Control.ICallback)((Eto.ICallbackSource)card).Callback).OnMouseUp(card, new MouseEventArgs(MouseButtons.Primary, Keys.None, Eto.Drawing.PointF.Empty));
     }
+
+    /// <summary>
+    /// The next line logged that starts with the prefix; "Export " is a run's outcome (complete,
+    /// failed or cancelled), not its "Exporting" progress.
+    /// </summary>
+    private static Task<string> NextLogLine(string prefix)
+    {
+        var log = ShaleLogSession.Instance;
+        var line = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnLinesChanged()
+        {
+            if (!log.Lines[^1].StartsWith(prefix)) return;
+            log.LinesChanged -= OnLinesChanged;
+            line.TrySetResult(log.Lines[^1]);
+        }
+        log.LinesChanged += OnLinesChanged;
+        return line.Task.WaitAsync(TimeSpan.FromMinutes(1));
+    }
+
+    private static object Identity(ShaleCaptureMarker m) =>
+        (m.Id, m.Name, m.Position, m.GroupId, m.GroupType, m.GroupName, m.IndiceU, m.IndiceV, m.IndiceW, m.GroupDimensionU, m.GroupDimensionV, m.GroupDimensionW);
 
     private static ShaleCaptureMarker Marker(string name, Point3d position, Guid? group = null, ShaleCaptureGroupType? type = null, int? u = null, int? count = null) =>
         new(Guid.NewGuid(), Guid.NewGuid(), name, position, group, type, group == null ? null : "Rig", u, u == null ? null : 0, u == null ? null : 0,
             count, count, count == null ? null : 1);
-
-    /// <summary>A point on the cameras layer with a marker tag, as the view's CreatePointMarker adds it.</summary>
-    private static Guid AddTaggedPoint(RhinoDoc doc, Point3d position, string name, Guid? group = null, ShaleCaptureGroupType? type = null, int? u = null, int? count = null)
-    {
-        var layer = doc.Layers.FindName(ShaleCaptureMarkerTagger.CamerasLayerName)?.Index
-            ?? doc.Layers.Add(new Layer { Name = ShaleCaptureMarkerTagger.CamerasLayerName });
-        var obj = doc.Objects.Find(doc.Objects.AddPoint(position, new ObjectAttributes { LayerIndex = layer, Name = name }));
-        var marker = Marker(name, position, group, type, u, count);
-        ShaleCaptureMarkerTagger.WriteTag(doc, obj, marker.Id, name, marker.GroupId, marker.GroupType, marker.GroupName,
-            marker.IndiceU, marker.IndiceV, marker.IndiceW, marker.GroupDimensionU, marker.GroupDimensionV, marker.GroupDimensionW);
-        return marker.Id;
-    }
-
     private static RhinoObject AddBox(RhinoDoc doc, string name, Point3d corner, double size)
     {
         var mesh = new Mesh();
@@ -545,25 +562,10 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
         return doc.Objects.Find(doc.Objects.Add(mesh, new ObjectAttributes { Name = name }));
     }
 
-    private async Task<ShaleCredentials> SignInAsync() => (await _server.SignInAsync()).Credentials;
-
-    private static async Task<(ShaleProject Project, ShaleAsset Asset)> FindAssetAsync(ShaleCredentials shale, string projectName, string assetName, string type)
-    {
-        var backend = new ShaleHttpProjectBackend(new HttpClient());
-        foreach (var organisation in (await backend.GetOrganisationsAsync(shale.ServerUrl, shale.SessionId)).Organisations)
-        {
-            var project = (await backend.GetProjectsAsync(shale.ServerUrl, shale.SessionId, organisation.Id)).Projects.FirstOrDefault(p => p.Name == projectName);
-            if (project != null)
-            {
-                return (project, (await backend.GetAssetsAsync(shale.ServerUrl, shale.SessionId, project.Id, type)).Assets.Single(a => a.Name == assetName));
-            }
-        }
-        throw new InvalidOperationException($"No project {projectName}.");
-    }
-
     /// <summary>Reads a file of the version from the server's storage, as the viewer does.</summary>
-    private static Func<string, Task<byte[]>> Storage(ShaleCredentials shale, ShaleAsset asset, ShaleProject project, string versionId)
+    private static Func<string, Task<byte[]>> Storage(ShaleAsset asset, ShaleProject project, string versionId)
     {
+        var shale = ShaleSession.Instance.Credentials;
         var client = new HttpClient();
         client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", shale.SessionId);
         return path => client.GetByteArrayAsync($"{shale.ServerUrl}/storage/{project.OrganisationId}/{project.Id}/{asset.Id}/{versionId}/{path}");

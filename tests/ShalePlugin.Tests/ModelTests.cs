@@ -34,7 +34,6 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(2, result.EntryResults.Count);
-        Assert.Equal(1, tab.Saves);
         // The duplicates made for the export are gone and the user's last selection is back.
         Assert.Equal(4, tab.Doc.Objects.GetObjectList(ObjectType.AnyObject).Count());
         Assert.Equal(table.ObjectIds, tab.Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
@@ -106,7 +105,6 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
         Assert.StartsWith("Export to GLB failed (temp path: ", failed.Error);
         Assert.Equal(string.Empty, failed.AssetId);
         Assert.True(result.EntryResults.Single(r => r.Entry != gone).Success);
-        Assert.Equal(1, tab.Saves);
     }
 
     [Theory]
@@ -170,10 +168,9 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
     }
 
     /// <summary>
-    /// The Model tab joined as ShaleModelView and ShaleMarkedModelExport join it, with the sessions
-    /// built from their public constructors (the singletons need the global ShaleSession): a
-    /// signed-in session, its project session with an active asset, an export list, and a new
-    /// document with four small meshes.
+    /// The Model tab's state as the plug-in holds it: ShaleSession.Instance signed in, the project
+    /// session's active project, the shared export list (emptied first) and a new document with
+    /// four small meshes.
     /// </summary>
     private sealed class ModelTab
     {
@@ -181,23 +178,14 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
 
         public ShaleProjectSession Projects { get; private set; }
 
-        public ShaleModelExportSession List { get; } = new();
+        public ShaleModelExportSession List => ShaleModelExportSession.Instance;
 
         public RhinoDoc Doc { get; } = NewDocument();
 
-        public int Saves { get; private set; }
-
         public static async Task<ModelTab> OpenAsync(ShaleServerFixture server)
         {
-            var tab = new ModelTab { _auth = await server.SignInAsync() };
-            var ready = new TaskCompletionSource();
-            tab.Projects = new ShaleProjectSession(new ShaleHttpProjectBackend(new HttpClient()), new MemoryProjectStore(), tab._auth);
-            tab.Projects.AssetsChanged += () =>
-            {
-                if (tab.Projects.ActiveAsset != null) ready.TrySetResult();
-            };
-            if (tab.Projects.ActiveAsset != null) ready.TrySetResult();
-            await ready.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            var tab = new ModelTab { Projects = await server.SignInPluginAsync("Ada Lovelace's Workspace"), _auth = ShaleSession.Instance };
+            EtoUi.Run(tab.List.Clear);
             var x = 0;
             foreach (var name in new[] { "Seat", "Back", "Top", "Leg" }) tab.AddTetrahedron(name, x++ * 3);
             return tab;
@@ -219,32 +207,13 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
             Doc.Objects.UnselectAll();
             foreach (var o in Doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => names.Contains(o.Attributes.Name))) Doc.Objects.Select(o.Id);
             var selected = Doc.Objects.GetSelectedObjects(false, false).ToList();
-            return List.AddFromSelection(selected.Select(o => o.Id).ToList(), ShaleCaptureCryptomatteRenderer.ResolveDisplayName(selected[0]));
+            return EtoUi.Run(() => List.AddFromSelection(selected.Select(o => o.Id).ToList(), ShaleCaptureCryptomatteRenderer.ResolveDisplayName(selected[0])));
         }
 
-        /// <summary>"Export Models": the runner with the delegates ShaleMarkedModelExport gives it.</summary>
-        public Task<ShaleModelExportResult> ExportAsync()
-        {
-            var runner = new ShaleModelExportRunner(
-                new ShaleHttpProjectBackend(ShaleHttpClient.UploadTransport),
-                ShaleVersionUploader.Create(ShaleHttpClient.UploadTransport),
-                (ids, path) => ShaleModelExporter.ExportObjectsToGlb(Doc, ids, path),
-                File.ReadAllBytes,
-                id => Doc.Objects.Find(id) is { } o ? ShaleModelObjectTagger.ReadTag(o) : new ShaleModelObjectTag(string.Empty, string.Empty, string.Empty),
-                (id, tag) =>
-                {
-                    if (Doc.Objects.Find(id) is { } o) ShaleModelObjectTagger.WriteTag(Doc, o, tag);
-                },
-                async id => await Projects.GetAssetAsync(id) is { } a && a.ProjectId == Projects.ActiveProject?.Id && a.Status != "archived" ? a : null,
-                () =>
-                {
-                    Doc.Save();
-                    Saves++;
-                },
-                () => Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.glb"),
-                File.Delete);
-            return runner.ExportAllAsync(List.MarkedEntries.ToList(), _auth.Credentials.ServerUrl, _auth.Credentials.SessionId, Projects.ActiveProject.Id, Projects.ActiveAsset?.Id);
-        }
+        /// <summary>"Export Models", with the backends the Model view hands it.</summary>
+        public Task<ShaleModelExportResult> ExportAsync() =>
+            EtoUi.Run(() => ShaleMarkedModelExport.ExportAsync(Doc, new ShaleHttpProjectBackend(ShaleHttpClient.UploadTransport),
+                ShaleVersionUploader.Create(ShaleHttpClient.UploadTransport)));
 
         public Task<byte[]> FetchAsync(ShaleAsset asset, ShaleVersion version) =>
             new ShaleHttpClient(new HttpClient()).FetchStorageBytesAsync(_auth.Credentials.ServerUrl, _auth.Credentials.SessionId,

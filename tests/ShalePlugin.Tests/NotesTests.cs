@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -87,11 +88,12 @@ public class NotesTests : IClassFixture<ShaleServerFixture>
     [Fact]
     public async Task ACameraNoteSitsWhereItsRayMeetsTheSceneAndAModelNoteAtItsTaggedObjectsBox()
     {
-        var tab = await NotesTab.OpenAsync(_server);
-        // A document of its own; the host's stays the active one, which other tests' views read.
+        var projects = await _server.SignInPluginAsync("Studio North");
+        Assert.Equal("Pavilion Interior", projects.ActiveAsset.Name);
+        var chairId = (await projects.GetProjectAssetsAsync("model")).Single(a => a.Name == "Lounge Chair").Id;
+        // A document of its own, active while the Notes tab places its markers; the host's is made active again after.
         var active = RhinoDoc.ActiveDoc;
         var doc = RhinoDoc.Create();
-        RhinoDoc.ActiveDoc = active;
         // The wall is a block placed 5 units along X; a pane on a hidden layer stands in front of it.
         var wall = Quad(new Point3d(0, -2, 0), new Point3d(0, 2, 0), new Point3d(0, 2, 4), new Point3d(0, -2, 4));
         var block = doc.InstanceDefinitions.Add("Wall", "", Point3d.Origin, new GeometryBase[] { wall }, new[] { new ObjectAttributes() });
@@ -99,15 +101,24 @@ public class NotesTests : IClassFixture<ShaleServerFixture>
         var hidden = doc.Layers.Add(new Layer { Name = "Hidden", IsVisible = false });
         doc.Objects.Add(Quad(new Point3d(2, -2, 0), new Point3d(2, 2, 0), new Point3d(2, 2, 4), new Point3d(2, -2, 4)), new ObjectAttributes { LayerIndex = hidden });
         // The chair's two parts are tagged with its asset, as a model export leaves them.
-        var chairId = tab.Note("Seat looks too deep").AssetId;
         foreach (var (min, max) in new[] { (new Point3d(10, 10, 0), new Point3d(11, 11, 1)), (new Point3d(12, 10, 0), new Point3d(13, 11, 2)) })
         {
             var part = doc.Objects.Find(doc.Objects.Add(Box(min, max), new ObjectAttributes { Name = "Chair part" }));
             ShaleModelObjectTagger.WriteTag(doc, part, new ShaleModelObjectTag(chairId, "v", "h"));
         }
 
-        var markers = new ShaleNoteMarkerSession(tab.Notes, () => doc, ShaleSceneMeshCollector.CollectVisibleMeshes,
-            ShaleSceneMeshCollector.RaycastMesh, ShaleNoteMarkerSession.CollectTaggedMeshSummaries).CachedMarkers;
+        IReadOnlyList<ShaleNoteMarker> markers;
+        try
+        {
+            // The Notes tab starts the marker session; its refresh places the markers.
+            EtoUi.Run(() => new ShaleNotesView());
+            await EtoUi.Run(() => ShaleNoteSession.Instance.RefreshAsync());
+            markers = ShaleNoteMarkerSession.Instance.CachedMarkers;
+        }
+        finally
+        {
+            RhinoDoc.ActiveDoc = active;
+        }
 
         Assert.Equal(3, markers.Count);
         // The handrail looks along +X from (0, 0, 1.6).
@@ -143,6 +154,23 @@ public class NotesTests : IClassFixture<ShaleServerFixture>
         var data = JsonNode.Parse(File.ReadAllText(sidecar))!;
         Assert.Equal(("panorama", 16, 16, "Ben Okafor", "Handrail height by the stair"),
             ((string)data["mode"], (int)data["width"], (int)data["height"], (string)data["author"], (string)data["note"]!["title"]));
+    }
+
+    [Fact]
+    public async Task ALegacyNotesDetailSaysRepliesAreNoLongerSupportedInPlaceOfTheReplyRow()
+    {
+        _ = PluginHost.Instance;
+        var tab = await NotesTab.OpenAsync(_server);
+        var legacy = tab.Note("Mullions need a rhythm");
+
+        var (labels, replyBoxes) = EtoUi.Run(() =>
+        {
+            using var view = new ShaleNoteDetailView(legacy);
+            return (view.Children.OfType<Label>().Select(l => l.Text).ToList(), view.Children.OfType<TextBox>().Count());
+        });
+
+        Assert.Contains("Legacy note, replies no longer supported", labels);
+        Assert.Equal(0, replyBoxes);
     }
 
     private static string[] Titles(ShaleNoteSession notes) =>

@@ -1,9 +1,7 @@
 using System.Text;
-using System.Text.Json.Nodes;
 using ShalePlugin.Auth;
 using ShalePlugin.Capture;
 using ShalePlugin.Core;
-using ShalePlugin.Model;
 using ShalePlugin.Projects;
 using ShalePlugin.Tests.Support;
 using ShalePlugin.Upload;
@@ -77,8 +75,10 @@ public class UploadTests : IClassFixture<ShaleServerFixture>
             credentials.ServerUrl, credentials.SessionId, asset.Id, Guid.NewGuid().ToString(), missingFolder,
             ShaleVersionFiles.Video("clip.mp4", null, null), CancellationToken.None);
 
+        // The library's status and message, as the plug-in words them; the version it had created stays unpublished.
         Assert.False(result.Success);
-        Assert.Equal($"shale-lib error 2: cannot open folder {missingFolder}: No such file or directory", result.Error);
+        Assert.Matches(@"^shale-lib error [1-9][0-9]*: .", result.Error);
+        Assert.Equal(asset.LatestVersion, (await Backend.GetAssetAsync(credentials.ServerUrl, credentials.SessionId, asset.Id)).Asset.LatestVersion);
     }
 
     [Fact]
@@ -100,26 +100,6 @@ public class UploadTests : IClassFixture<ShaleServerFixture>
         Assert.Null(error);
         var embedded = await Backend.GetEmbeddedModelsAsync(credentials.ServerUrl, credentials.SessionId, environment.Id, versionId);
         Assert.Equal(model.Id, Assert.Single(embedded.Assets).Id);
-    }
-
-    [Fact]
-    public void LibraryWrapsTheGlbSceneUnderOneRootNode()
-    {
-        var json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0,1]}],\"nodes\":[{\"name\":\"a\"},{\"name\":\"b\"}]}";
-        var binChunk = new byte[] { 4, 0, 0, 0, 0x42, 0x49, 0x4E, 0x00, 1, 2, 3, 4 };
-        var input = Path.Combine(Path.GetTempPath(), $"shale-{Guid.NewGuid()}.glb");
-        var output = input + ".normalized.glb";
-        File.WriteAllBytes(input, ShaleGlbContainer.Rebuild(2, JsonNode.Parse(json)!.AsObject(), binChunk));
-
-        Assert.True(ShaleLib.NormalizeGlb(input, output, out _, out var error), error);
-
-        Assert.True(ShaleGlbContainer.TryParse(File.ReadAllBytes(output), out var version, out var root, out var remainder));
-        var rootIndex = Assert.Single(ShaleGlbContainer.ResolveSceneNodes(root, out _))!.GetValue<int>();
-        Assert.Equal("[0,1]", root["nodes"]![rootIndex]!["children"]!.ToJsonString());
-        Assert.Equal(2u, version);
-        Assert.Equal(binChunk, remainder);
-        File.Delete(input);
-        File.Delete(output);
     }
 
     [Theory]

@@ -15,6 +15,12 @@ public class ShaleServerFixture : IDisposable
     private static readonly SemaphoreSlim SignInGate = new(1);
     private readonly Process _process;
 
+    static ShaleServerFixture()
+    {
+        // The plug-in's own session opens the default browser: the browser stand-in, copied next to the tests.
+        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     public ShaleServerFixture() : this(new Dictionary<string, string>())
     {
     }
@@ -83,6 +89,40 @@ public class ShaleServerFixture : IDisposable
         {
             SignInGate.Release();
         }
+    }
+
+    /// <summary>
+    /// The plug-in's own sign-in, ShaleSession.Instance, against this server; once the project
+    /// session that every tab reads has loaded, the named workspace, project and environment are
+    /// chosen as the Project tab's pickers choose them.
+    /// </summary>
+    public async Task<ShaleProjectSession> SignInPluginAsync(string workspace, string project = null, string asset = null)
+    {
+        _ = PluginHost.Instance;
+        var projects = ShaleProjectSession.Instance;
+        var loaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnAssetsChanged()
+        {
+            if (projects.ActiveAsset != null) loaded.TrySetResult();
+        }
+        projects.AssetsChanged += OnAssetsChanged;
+        await SignInGate.WaitAsync();
+        try
+        {
+            Environment.SetEnvironmentVariable(ShaleSession.ServerUrlVariable, Url);
+            var (success, error) = await ShaleSession.Instance.LoginAsync();
+            if (!success) throw new InvalidOperationException(error);
+            await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            projects.AssetsChanged -= OnAssetsChanged;
+            SignInGate.Release();
+        }
+        await EtoUi.Run(() => projects.SetActiveOrganisationAsync(projects.CachedOrganisations.Single(o => o.Name == workspace)));
+        if (project != null) await EtoUi.Run(() => projects.SetActiveProjectAsync(projects.CachedProjects.Single(p => p.Name == project)));
+        if (asset != null) await EtoUi.Run(() => projects.SetActiveAssetAsync(projects.CachedAssets.Single(a => a.Name == asset)));
+        return projects;
     }
 
     public void Dispose()
