@@ -44,12 +44,12 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
             var box = AddBox(doc, "SelectedBox", new Point3d(20, 20, 0), 2);
             var view = new ShaleCaptureView();
             var before = ShaleCaptureSession.Instance.CachedMarkers.ToList();
-            PressTile(view, "Camera at Viewport");
+            EtoUi.PressCard(view, "Camera at Viewport");
             doc.Objects.UnselectAll();
             doc.Objects.Select(box.Id);
-            PressTile(view, "Camera at Selection");
+            EtoUi.PressCard(view, "Camera at Selection");
             doc.Objects.UnselectAll();
-            PressTile(view, "Add Grid");
+            EtoUi.PressCard(view, "Add Grid");
             var markers = ShaleCaptureSession.Instance.CachedMarkers.Except(before).ToList();
             // A new view rebuilds the session from the document's tags.
             _ = new ShaleCaptureView();
@@ -177,7 +177,7 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
         {
             var doc = RhinoDoc.ActiveDoc;
             var opened = OpenView(format);
-            PressTile(opened, "Add Grid");
+            EtoUi.PressCard(opened, "Add Grid");
             Stepper(opened, "X").Value = 2;
             Stepper(opened, "Y").Value = 1;
             // In front of the grid's two nodes, which sit either side of the viewport's camera.
@@ -247,7 +247,7 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
         var (view, export, resume, discard) = EtoUi.Run(() =>
         {
             var opened = OpenView(ShaleCaptureExportFormat.Jpg);
-            PressTile(opened, "Camera at Viewport");
+            EtoUi.PressCard(opened, "Camera at Viewport");
             return (opened, ExportButton(opened), Button(opened, "Resume Upload"), Button(opened, "Discard"));
         });
         bool RecoveryShows() => EtoUi.Run(() => resume.Parents.OfType<Control>().TakeWhile(p => p != view).All(p => p.Visible));
@@ -516,16 +516,6 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
 
     /// <summary>The footer's button, "Export Version: n" until it runs.</summary>
     private static Button ExportButton(ShaleCaptureView view) => view.Children.OfType<Button>().Single(b => b.Text.StartsWith("Export"));
-
-    /// <summary>
-    /// Clicks a create tile as the platform does: a mouse up on the tile's card, the frame around
-    /// the inner panel that holds its title.
-    /// </summary>
-    private static void PressTile(ShaleCaptureView view, string title)
-    {
-        var card = view.Children.OfType<Label>().Single(l => l.Text == title).Parents.OfType<Panel>().ElementAt(1);
-        ((Control.ICallback)((Eto.ICallbackSource)card).Callback).OnMouseUp(card, new MouseEventArgs(MouseButtons.Primary, Keys.None, Eto.Drawing.PointF.Empty));
-    }
 
     /// <summary>
     /// The next line logged that starts with the prefix; "Export " is a run's outcome (complete,

@@ -4,9 +4,9 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using ShalePlugin.Auth;
-using ShalePlugin.Capture;
 using ShalePlugin.Core;
 using ShalePlugin.Model;
+using ShalePlugin.Model.Views;
 using ShalePlugin.Projects;
 using ShalePlugin.Tests.Support;
 using ShalePlugin.Upload;
@@ -168,13 +168,13 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
     }
 
     /// <summary>
-    /// The Model tab's state as the plug-in holds it: ShaleSession.Instance signed in, the project
-    /// session's active project, the shared export list (emptied first) and a new document with
-    /// four small meshes.
+    /// The Model tab as the plug-in holds it: ShaleSession.Instance signed in, the project session's
+    /// active project, the shared export list (emptied first), the Model view, and a new document
+    /// with four small meshes.
     /// </summary>
     private sealed class ModelTab
     {
-        private ShaleSession _auth;
+        private ShaleModelView _view;
 
         public ShaleProjectSession Projects { get; private set; }
 
@@ -184,8 +184,12 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
 
         public static async Task<ModelTab> OpenAsync(ShaleServerFixture server)
         {
-            var tab = new ModelTab { Projects = await server.SignInPluginAsync("Ada Lovelace's Workspace"), _auth = ShaleSession.Instance };
-            EtoUi.Run(tab.List.Clear);
+            var tab = new ModelTab { Projects = await server.SignInPluginAsync("Ada Lovelace's Workspace") };
+            EtoUi.Run(() =>
+            {
+                tab.List.Clear();
+                tab._view = new ShaleModelView();
+            });
             var x = 0;
             foreach (var name in new[] { "Seat", "Back", "Top", "Leg" }) tab.AddTetrahedron(name, x++ * 3);
             return tab;
@@ -201,14 +205,23 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
             return doc;
         }
 
-        /// <summary>The host's SelName, then "Add selection to export list".</summary>
-        public ShaleMarkedExportEntry AddSelection(params string[] names)
+        /// <summary>The host's SelName, then the Model view's "Add selection to export list" with this document active.</summary>
+        public ShaleMarkedExportEntry AddSelection(params string[] names) => EtoUi.Run(() =>
         {
-            Doc.Objects.UnselectAll();
-            foreach (var o in Doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => names.Contains(o.Attributes.Name))) Doc.Objects.Select(o.Id);
-            var selected = Doc.Objects.GetSelectedObjects(false, false).ToList();
-            return EtoUi.Run(() => List.AddFromSelection(selected.Select(o => o.Id).ToList(), ShaleCaptureCryptomatteRenderer.ResolveDisplayName(selected[0])));
-        }
+            var active = RhinoDoc.ActiveDoc;
+            RhinoDoc.ActiveDoc = Doc;
+            try
+            {
+                Doc.Objects.UnselectAll();
+                foreach (var o in Doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => names.Contains(o.Attributes.Name))) Doc.Objects.Select(o.Id);
+                EtoUi.PressCard(_view, "Add selection to export list");
+                return List.MarkedEntries[^1];
+            }
+            finally
+            {
+                RhinoDoc.ActiveDoc = active;
+            }
+        });
 
         /// <summary>"Export Models", with the backends the Model view hands it.</summary>
         public Task<ShaleModelExportResult> ExportAsync() =>
@@ -216,7 +229,7 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
                 ShaleVersionUploader.Create(ShaleHttpClient.UploadTransport)));
 
         public Task<byte[]> FetchAsync(ShaleAsset asset, ShaleVersion version) =>
-            new ShaleHttpClient(new HttpClient()).FetchStorageBytesAsync(_auth.Credentials.ServerUrl, _auth.Credentials.SessionId,
+            new ShaleHttpClient(new HttpClient()).FetchStorageBytesAsync(ShaleSession.Instance.Credentials.ServerUrl, ShaleSession.Instance.Credentials.SessionId,
                 version.OrganisationId, $"{asset.ProjectId}/{asset.Id}/{version.Id}/{version.File}");
 
         private void AddTetrahedron(string name, double x)

@@ -28,6 +28,16 @@ public static class EtoUi
         Run(() => { });
     }
 
+    /// <summary>
+    /// Clicks a card (a Capture tile, the Model tab's "Add selection" row) as the platform does: a
+    /// mouse up on the bordered frame around the inner panel that holds its title. Run on the UI thread.
+    /// </summary>
+    public static void PressCard(Container view, string title)
+    {
+        var card = view.Children.OfType<Label>().Single(l => l.Text == title).Parents.OfType<Panel>().ElementAt(1);
+        ((Control.ICallback)((Eto.ICallbackSource)card).Callback).OnMouseUp(card, new MouseEventArgs(MouseButtons.Primary, Keys.None, Eto.Drawing.PointF.Empty));
+    }
+
     private static Application Start()
     {
         Application app = null;
