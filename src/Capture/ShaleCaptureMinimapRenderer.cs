@@ -87,7 +87,8 @@ namespace ShalePlugin.Capture
             var originalImageSize = doc.RenderSettings.ImageSize;
             var originalUseViewportSize = doc.RenderSettings.UseViewportSize;
 
-            var camerasLayer = doc.Layers.FindName(ShaleCaptureMarkerTagger.CamerasLayerName);
+            var camerasLayerIndex = doc.Layers.FindByFullPath(ShaleCaptureMarkerTagger.CamerasLayerName, -1);
+            var camerasLayer = camerasLayerIndex < 0 ? null : doc.Layers[camerasLayerIndex];
             // Null when the layer does not exist; hiding and restoring are then both skipped.
             var camerasWereVisible = camerasLayer?.IsVisible;
 

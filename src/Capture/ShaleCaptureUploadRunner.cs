@@ -227,12 +227,12 @@ public class ShaleCaptureUploadRunner
         zipEntries.Add((sceneGraphFileName, sceneGraphBytes));
 
         // The first capture's preview image is the environment's thumbnail, falling back to the
-        // minimap's file name when there is none.
+        // minimap as stored in a group folder when there is none.
         ShaleCaptureTileFile? previewFile = capturedMarkers[0].Result.Files
             .FirstOrDefault(f => f.FileName.EndsWith("_preview.jpg"));
         // This name is persisted in the resume state. UploadedThumbnail later keeps it only if
         // some upload entry's path equals it exactly.
-        string? thumbnailFileName = previewFile?.FileName ?? minimap.FileName;
+        string? thumbnailFileName = previewFile?.FileName ?? $"{emittedMinimapFolders.First()}/{minimap.FileName}";
         if (previewFile is not null)
         {
             zipEntries.Add((previewFile.FileName, previewFile.Bytes));

@@ -21,6 +21,8 @@ public static class ShaleGlbContainer {
     if (glbBytes.Length < 20) return false;
     version = BitConverter.ToUInt32(glbBytes, 4);
     var jsonLength = (int)BitConverter.ToUInt32(glbBytes, 12);
+    // A stated length past the data, or overflowing to negative, is a malformed file.
+    if (jsonLength < 0 || jsonLength > glbBytes.Length - 20) return false;
     var json = new byte[jsonLength];
     Array.Copy(glbBytes, 20, json, 0, jsonLength);
     var remainderOffset = 20 + jsonLength;

@@ -81,14 +81,17 @@ public class ShaleNoteSession
 
         // This is set before the fetch, so an AssetsChanged for the same asset during the await
         // does not start a second refresh.
+        var switchedAsset = asset.Id != _refreshedAssetId;
         _refreshedAssetId = asset.Id;
 
         var credentials = _authSession.Credentials;
         var assetResult = await _backend.FetchNotesAsync(credentials.ServerUrl, credentials.SessionId, asset.Id);
         if (!assetResult.Success)
         {
-            // A failed fetch must retry instead of pretending the notes are in place.
+            // A failed fetch must retry instead of pretending the notes are in place, and the notes
+            // of the asset switched from are not shown as this one's.
             if (generation == _refreshGeneration) _refreshedAssetId = null;
+            if (generation == _refreshGeneration && switchedAsset) ClearNotes();
             StatusMessage?.Invoke(assetResult.Error);
             return;
         }
@@ -283,6 +286,8 @@ public class ShaleNoteSession
 
     private void ClearNotes()
     {
+        // Clearing counts as the newest refresh, so a refresh still in flight drops its result.
+        _refreshGeneration++;
         _refreshedAssetId = null;
         CachedNotes = Array.Empty<ShaleNote>();
         _replies.Clear();

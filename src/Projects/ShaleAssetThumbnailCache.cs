@@ -20,6 +20,7 @@ namespace ShalePlugin.Projects
 
         private readonly Dictionary<string, Bitmap> _cache = new Dictionary<string, Bitmap>();
         private readonly Dictionary<string, Task<Bitmap>> _pending = new Dictionary<string, Task<Bitmap>>();
+        private int _clearCount;
 
         public ShaleAssetThumbnailCache(HttpClient httpClient)
         {
@@ -55,6 +56,7 @@ namespace ShalePlugin.Projects
         /// </summary>
         public void Clear()
         {
+            _clearCount++;
             _cache.Clear();
             _pending.Clear();
         }
@@ -66,6 +68,7 @@ namespace ShalePlugin.Projects
 
         private async Task<Bitmap> FetchAndCacheAsync(string serverUrl, string token, ShaleAsset asset)
         {
+            int clearCount = _clearCount;
             Bitmap bitmap;
             try
             {
@@ -87,6 +90,13 @@ namespace ShalePlugin.Projects
                 {
                     bitmap = null;
                 }
+            }
+
+            // A download that outlived a Clear neither refills the cache nor drops a newer pending
+            // entry.
+            if (clearCount != _clearCount)
+            {
+                return bitmap;
             }
 
             // Failures are cached like successes, so an asset is not retried until Clear.

@@ -340,8 +340,11 @@ public class ShaleProjectSession
         if (!result.Success)
         {
             StatusMessage?.Invoke(result.Error);
-            // ActiveProject and CachedProjects are left unchanged here even though the
-            // organisation has changed.
+            // The previous organisation's projects and assets are dropped, as with no organisation;
+            // the stored choices stay untouched.
+            CachedProjects = Array.Empty<ShaleProject>();
+            ProjectsChanged?.Invoke();
+            await ApplyProjectSelectionAsync(null, persist: false);
             return;
         }
 

@@ -114,6 +114,11 @@ namespace Rhino.DocObjects
 
         public int Index { get; internal set; } = -1;
 
+        public Guid Id { get; internal set; }
+
+        /// <summary>Guid.Empty for a top-level layer.</summary>
+        public Guid ParentLayerId { get; set; }
+
         public bool IsVisible { get; set; } = true;
 
         internal Layer Copy() => (Layer)MemberwiseClone();
@@ -288,7 +293,7 @@ namespace Rhino.DocObjects.Tables
 
     public class LayerTable
     {
-        private readonly List<Layer> _layers = new() { new Layer { Name = "Default", Index = 0 } };
+        private readonly List<Layer> _layers = new() { new Layer { Name = "Default", Index = 0, Id = Guid.NewGuid() } };
 
         internal LayerTable()
         {
@@ -297,15 +302,33 @@ namespace Rhino.DocObjects.Tables
         /// <summary>A copy of the layer; changes take effect through <see cref="Modify"/>.</summary>
         public Layer this[int index] => _layers[index].Copy();
 
-        /// <summary>A copy of the layer with exactly this name; changes take effect through <see cref="Modify"/>.</summary>
-        public Layer FindName(string layerName) => _layers.FirstOrDefault(l => l.Name == layerName)?.Copy();
+        /// <summary>
+        /// The index of the layer whose full path, its parents' names and its own joined by "::",
+        /// is this one; else notFoundReturnValue.
+        /// </summary>
+        public int FindByFullPath(string layerPath, int notFoundReturnValue)
+        {
+            var index = _layers.FindIndex(l => FullPath(l) == layerPath);
+            return index < 0 ? notFoundReturnValue : index;
+        }
 
-        /// <summary>The new layer's index; -1 when the name is taken.</summary>
+        private string FullPath(Layer layer)
+        {
+            var parent = layer.ParentLayerId == Guid.Empty ? null : _layers.FirstOrDefault(l => l.Id == layer.ParentLayerId);
+            return parent == null ? layer.Name : FullPath(parent) + "::" + layer.Name;
+        }
+
+        /// <summary>
+        /// The new layer's index; -1 when the name is empty, holds the path separator "::", or is
+        /// taken under the same parent.
+        /// </summary>
         public int Add(Layer layer)
         {
-            if (_layers.Any(l => l.Name == layer.Name)) return -1;
+            if (string.IsNullOrEmpty(layer.Name) || layer.Name.Contains("::")) return -1;
+            if (_layers.Any(l => l.Name == layer.Name && l.ParentLayerId == layer.ParentLayerId)) return -1;
             var copy = layer.Copy();
             copy.Index = _layers.Count;
+            copy.Id = Guid.NewGuid();
             _layers.Add(copy);
             return copy.Index;
         }

@@ -264,6 +264,8 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
                 Application.Instance.AsyncInvoke(() =>
                 {
                     buttonWhileRunning = export.Text;
+                    // Resume Upload waits while an export runs, so the click after it cancels the export.
+                    resume.PerformClick();
                     export.PerformClick();
                 });
             });
@@ -274,6 +276,8 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
             Assert.Equal(numberBefore, asset.LatestVersion);
         }
 
+        await ExportAndCancelDuringUploadAsync();
+        // Again with the recovery panel up.
         await ExportAndCancelDuringUploadAsync();
         EtoUi.Run(discard.PerformClick);
 

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -105,6 +106,36 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
         Assert.StartsWith("Export to GLB failed (temp path: ", failed.Error);
         Assert.Equal(string.Empty, failed.AssetId);
         Assert.True(result.EntryResults.Single(r => r.Entry != gone).Success);
+    }
+
+    [Fact]
+    public async Task TheExportButtonStaysOffWhileAnExportRunsEvenWhenTheListChanges()
+    {
+        var tab = await ModelTab.OpenAsync(_server);
+        tab.AddSelection("Seat");
+        var button = tab.ShowExportButton();
+        bool? enabledMidExport = null;
+        var active = EtoUi.Run(() => RhinoDoc.ActiveDoc);
+        EtoUi.Run(() =>
+        {
+            RhinoDoc.ActiveDoc = tab.Doc;
+            button.PerformClick();
+            // Runs at the export's first await, the upload.
+            Application.Instance.AsyncInvoke(() =>
+            {
+                tab.List.AddFromSelection(new[] { Guid.NewGuid() }, "Added meanwhile");
+                enabledMidExport = button.Enabled;
+            });
+        });
+
+        for (var wait = 0; !EtoUi.Run(() => button.Enabled) && wait < 200; wait++) await Task.Delay(50);
+        EtoUi.Run(() =>
+        {
+            RhinoDoc.ActiveDoc = active;
+            button.ParentWindow.Close();
+        });
+        Assert.False(enabledMidExport);
+        Assert.True(EtoUi.Run(() => button.Enabled));
     }
 
     [Theory]
@@ -221,6 +252,13 @@ public class ModelTests : IClassFixture<ShaleServerFixture>
             {
                 RhinoDoc.ActiveDoc = active;
             }
+        });
+
+        /// <summary>The Model view's "Export Models" button, the view shown in a window (PerformClick does nothing on a button not shown).</summary>
+        public Button ShowExportButton() => EtoUi.Run(() =>
+        {
+            new Form { Content = _view }.Show();
+            return _view.Children.OfType<Button>().Single(b => b.Text == "Export Models");
         });
 
         /// <summary>"Export Models", with the backends the Model view hands it.</summary>

@@ -1164,13 +1164,22 @@ public class ShaleCaptureView : Panel
 
   private static int EnsureLayer(RhinoDoc doc, string layerName)
   {
-    var existing = doc.Layers.FindName(layerName);
-    if (existing != null)
+    var existing = doc.Layers.FindByFullPath(layerName, -1);
+    if (existing >= 0)
     {
-      return existing.Index;
+      return existing;
     }
 
-    return doc.Layers.Add(new Layer { Name = layerName });
+    // A layer's own name cannot hold the "::" path separator: "Shale::Cameras" is the layer
+    // "Cameras" under the layer "Shale", which is ensured first.
+    var separator = layerName.LastIndexOf("::", StringComparison.Ordinal);
+    var layer = new Layer { Name = layerName.Substring(separator < 0 ? 0 : separator + 2) };
+    if (separator >= 0)
+    {
+      layer.ParentLayerId = doc.Layers[EnsureLayer(doc, layerName.Substring(0, separator))].Id;
+    }
+
+    return doc.Layers.Add(layer);
   }
 
   /// <summary>
@@ -1546,7 +1555,8 @@ public class ShaleCaptureView : Panel
       return;
     }
 
-    var layer = doc.Layers.FindName(CamerasLayerName);
+    var layerIndex = doc.Layers.FindByFullPath(CamerasLayerName, -1);
+    var layer = layerIndex < 0 ? null : doc.Layers[layerIndex];
     if (layer == null)
     {
       // Without the cameras layer, no marker can exist, so the session is set to empty rather than
@@ -1899,7 +1909,8 @@ public class ShaleCaptureView : Panel
   {
     var activeAsset = ShaleProjectSession.Instance.ActiveAsset;
     var state = _pendingResumeState;
-    if (activeAsset == null || state == null)
+    // An export (its model step included) or a resume already running keeps its own token source.
+    if (activeAsset == null || state == null || _captureCts != null || _exportingModelsForCapture)
     {
       return;
     }

@@ -107,6 +107,19 @@ namespace ShalePlugin.Dashboard.Views
 
         private void OnProjectSelectionChanged() => RefreshBreadcrumb();
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The project session outlives this header: detach, so it stops refreshing a
+                // disposed view.
+                ShaleProjectSession.Instance.ProjectsChanged -= OnProjectSelectionChanged;
+                ShaleProjectSession.Instance.AssetsChanged -= OnProjectSelectionChanged;
+            }
+
+            base.Dispose(disposing);
+        }
+
         private static Button MakeHeaderIconButton(string glyph, string toolTip, EventHandler<EventArgs> onClick)
         {
             var button = new Button

@@ -82,6 +82,18 @@ namespace ShalePlugin.Dashboard.Views
             RefreshLines();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The log session outlives this panel: detach, so it stops rebuilding a disposed
+                // panel's lines.
+                ShaleLogSession.Instance.LinesChanged -= RefreshLines;
+            }
+
+            base.Dispose(disposing);
+        }
+
         private void ToggleExpanded()
         {
             _expanded = !_expanded;

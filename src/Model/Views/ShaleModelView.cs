@@ -29,6 +29,7 @@ namespace ShalePlugin.Model.Views
         private readonly Panel _listCardWrapper;
         private readonly Label _summaryLabel;
         private readonly Button _exportButton;
+        private bool _exporting;
 
         /// <summary>
         /// Subscribes to two session-wide events, so Rebuild runs whenever the marked list or the
@@ -121,9 +122,9 @@ namespace ShalePlugin.Model.Views
             // Gives "1 item" or "3 items"; with zero entries the chip is hidden anyway.
             _countChipLabel.Text = $"{entries.Count} item{(entries.Count == 1 ? string.Empty : "s")}";
             _summaryLabel.Text = $"{entries.Count} MARKED FOR EXPORT";
-            // Export needs at least one entry and an active asset; OnExportClicked also requires
-            // an active project and document.
-            _exportButton.Enabled = entries.Count > 0 && asset != null;
+            // Export needs at least one entry and an active asset, and no export already running;
+            // OnExportClicked also requires an active project and document.
+            _exportButton.Enabled = entries.Count > 0 && asset != null && !_exporting;
 
             // The list card is replaced on every rebuild; row controls are never reused.
             _listCardWrapper.Content = ShaleStyle.Cards.MakeHairlineCard(BuildListCardContent(entries), new Padding(0));
@@ -220,8 +221,9 @@ namespace ShalePlugin.Model.Views
             RhinoDoc? doc = RhinoDoc.ActiveDoc;
             // Returns silently, without a log line, when any prerequisite is missing.
             if (doc == null || ShaleProjectSession.Instance.ActiveAsset == null || ShaleProjectSession.Instance.ActiveProject == null) return;
-            // Disabled while the export runs to block a second click; Rebuild in finally
-            // re-derives Enabled rather than forcing it back on.
+            // Disabled while the export runs to block a second click, also through a Rebuild
+            // meanwhile; Rebuild in finally re-derives Enabled rather than forcing it back on.
+            _exporting = true;
             _exportButton.Enabled = false;
             ShaleLogSession.Instance.Log("Exporting...");
             try
@@ -236,6 +238,7 @@ namespace ShalePlugin.Model.Views
             {
                 // Runs after success or failure, so the list shows whatever state the export left,
                 // including any LastError.
+                _exporting = false;
                 Rebuild();
             }
         }

@@ -30,6 +30,7 @@ public class ShaleNoteDetailView : Panel
     private readonly Label _legacyReplyLabel;
     private readonly Panel _replyAreaContainer;
     private readonly Label _statusLabel;
+    private bool _submittingReply;
 
     public event Action? BackRequested;
 
@@ -270,11 +271,23 @@ public class ShaleNoteDetailView : Panel
 
     private async Task SubmitReplyAsync()
     {
-        // Whitespace-only input is dropped without any message.
+        // Whitespace-only input is dropped without any message, and so is a second submit while
+        // the first is still being posted.
         string body = _replyBox.Text?.Trim() ?? string.Empty;
-        if (string.IsNullOrEmpty(body)) return;
+        if (string.IsNullOrEmpty(body) || _submittingReply) return;
 
-        var (success, message) = await ShaleNoteSession.Instance.AddCommentAsync(CurrentNote, body);
+        _submittingReply = true;
+        bool success;
+        string message;
+        try
+        {
+            (success, message) = await ShaleNoteSession.Instance.AddCommentAsync(CurrentNote, body);
+        }
+        finally
+        {
+            _submittingReply = false;
+        }
+
         if (success)
         {
             // Cleared only on success, so failed text stays for another try.

@@ -279,7 +279,7 @@ namespace ShalePlugin.Video.Views
             ShaleProjectSession.Instance.AssetsChanged += UpdateTitle;
             // A newly opened document has its own named views and curves. AsyncInvoke defers the
             // rebuild to the UI thread after the open event returns.
-            RhinoDoc.EndOpenDocument += (sender, e) => Application.Instance.AsyncInvoke(() => RebuildNamedViews());
+            RhinoDoc.EndOpenDocument += OnEndOpenDocument;
             UpdateTitle();
             UpdateOptionsSummary();
             RebuildNamedViews();
@@ -447,6 +447,21 @@ namespace ShalePlugin.Video.Views
             if (doc == null || id == Guid.Empty) return null;
             var obj = doc.Objects.FindId(id);
             return obj?.Geometry is Curve ? obj : null;
+        }
+
+        void OnEndOpenDocument(object sender, DocumentOpenEventArgs e) => Application.Instance.AsyncInvoke(() => RebuildNamedViews());
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The project session and Rhino's document events outlive this view: detach, so
+                // they stop rebuilding a disposed view.
+                ShaleProjectSession.Instance.AssetsChanged -= UpdateTitle;
+                RhinoDoc.EndOpenDocument -= OnEndOpenDocument;
+            }
+
+            base.Dispose(disposing);
         }
 
         void UpdateTitle()
