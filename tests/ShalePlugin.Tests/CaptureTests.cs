@@ -264,7 +264,7 @@ public class CaptureTests : IClassFixture<ShaleServerFixture>
                 Application.Instance.AsyncInvoke(() =>
                 {
                     buttonWhileRunning = export.Text;
-                    // Resume Upload waits while an export runs, so the click after it cancels the export.
+                    // Resume Upload does nothing while an export runs, so the click after it cancels the export.
                     resume.PerformClick();
                     export.PerformClick();
                 });
