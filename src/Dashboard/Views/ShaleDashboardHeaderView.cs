@@ -59,7 +59,7 @@ namespace ShalePlugin.Dashboard.Views
                         ? new TableCell(new TableLayout { Spacing = new Size(0, 2), Rows = { new TableRow(_welcomeLabel), new TableRow(_breadcrumbLabel) } }, true)
                         : new TableCell(_welcomeLabel, true);
 
-                    var row = new TableRow((TableCell)logo, titleCell);
+                    var row = new TableRow(logo, titleCell);
                     // Inline only: when stacked, the breadcrumb already sits inside titleCell, and
                     // adding it here too would place one control twice.
                     if (stacked == 0) row.Cells.Add(_breadcrumbLabel);

@@ -54,7 +54,7 @@ namespace ShalePlugin.Dashboard.Views
                 Width = CardWidth
             };
 
-            card.Rows.Add(new TableRow(new TableCell((Control)new ImageView
+            card.Rows.Add(new TableRow(new TableCell(new ImageView
             {
                 Image = ShaleStyle.Images.GetPrimaryLogo(160, 56)
             })));
