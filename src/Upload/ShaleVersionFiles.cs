@@ -1,3 +1,0 @@
-using ShalePlugin.Core;
-
-namespace ShalePlugin.Upload;

@@ -1,3 +1,0 @@
-using System.Net.Http;
-
-namespace ShalePlugin.Upload;
