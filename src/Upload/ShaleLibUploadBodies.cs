@@ -84,7 +84,7 @@ public sealed class ShaleLibUploadBodies : IShaleUploadBodies
         string filePath,
         string bodyPath,
         out string contentType,
-        out string @error)
+        out string error)
         => ShaleLib.BuildUploadFormFile(grant.Json, name, filePath, bodyPath, out contentType, out error);
 
     public bool TryBuildVersionFiles(

@@ -81,7 +81,7 @@ public class ShaleVersionUploader : IShaleVersionUpload
         => new(
             new ShaleHttpVersionBackend(transport),
             new ShaleLibUploadBodies(),
-            new Auth.ShaleHttpClient(transport).PostUploadFormAsync);
+            new ShaleHttpClient(transport).PostUploadFormAsync);
 
     /// <summary>
     /// What to do about one S3 post: done, renew and retry, back off, give up.
@@ -192,7 +192,7 @@ public class ShaleVersionUploader : IShaleVersionUpload
             // The same id already exists — a retry after an interrupted upload.
             var existing = await _backend.GetVersionAsync(serverUrl, token, assetId, versionId);
             if (!existing.Success)
-                return ShaleVersionUploadResult.Fail(existing.Error!);
+                return ShaleVersionUploadResult.Fail(existing.Error);
 
             // An already complete version is returned as it stands, with nothing re-uploaded.
             if (existing.Version!.IsComplete)
@@ -202,18 +202,18 @@ public class ShaleVersionUploader : IShaleVersionUpload
             // from the start.
             var renewed = await _backend.RenewGrantAsync(serverUrl, token, assetId, versionId);
             if (!renewed.Success)
-                return ShaleVersionUploadResult.Fail(renewed.Error!);
+                return ShaleVersionUploadResult.Fail(renewed.Error);
             grant = renewed.Grant!;
         }
         else
         {
-            return ShaleVersionUploadResult.Fail(createResponse.Error!);
+            return ShaleVersionUploadResult.Fail(createResponse.Error);
         }
 
         // If planning fails after create, the version is left incomplete. A later run with the
         // same id takes the 409 branch.
         if (!_bodies.TryPlanFiles(versionDir, out var names, out var planError))
-            return ShaleVersionUploadResult.Fail(planError!);
+            return ShaleVersionUploadResult.Fail(planError);
 
         foreach (var name in names)
         {
@@ -234,7 +234,7 @@ public class ShaleVersionUploader : IShaleVersionUpload
 
         // The files record is built only after every file has been posted.
         if (!_bodies.TryBuildVersionFiles(versionFiles, out var filesJson, out var filesError))
-            return ShaleVersionUploadResult.Fail(filesError!);
+            return ShaleVersionUploadResult.Fail(filesError);
 
         var completed = await _backend.CompleteVersionAsync(
             serverUrl, token, assetId, versionId, filesJson);
@@ -252,7 +252,7 @@ public class ShaleVersionUploader : IShaleVersionUpload
                 return ShaleVersionUploadResult.Ok(after.Version);
         }
 
-        return ShaleVersionUploadResult.Fail(completed.Error!);
+        return ShaleVersionUploadResult.Fail(completed.Error);
     }
 
     /// <summary>One file's post loop. Returns the grant to carry forward, an
