@@ -271,7 +271,6 @@ public class ShaleVersionUploader : IShaleVersionUpload
         var bodyPath = Path.Combine(Path.GetTempPath(), $"shale-upload-{Guid.NewGuid()}.body");
         try
         {
-            // One body file serves every attempt for this file and is deleted in the finally.
             var attempt = 1;
             while (true)
             {
