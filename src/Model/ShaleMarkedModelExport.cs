@@ -27,13 +27,13 @@ public static class ShaleMarkedModelExport {
 
     var runner = new ShaleModelExportRunner(backend, versionUpload,
       (ids, path) => ShaleModelExporter.ExportObjectsToGlb(doc, ids, path),
-      System.IO.File.ReadAllBytes,
+      File.ReadAllBytes,
       id => ReadTagForObject(doc, id),
       (id, tag) => WriteTagForObject(doc, id, tag),
       ResolveExistingAssetAsync,
       () => doc.Save(),
       MakeLoggedTempGlbPath,
-      System.IO.File.Delete);
+      File.Delete);
 
     var result = await runner.ExportAllAsync(
       entries, creds.ServerUrl, creds.SessionId, project.Id, asset?.Id);
