@@ -104,7 +104,7 @@ namespace ShalePlugin.Model.Views
             };
             // The whole bordered panel is the click target; being a Panel rather than a Button, it
             // reacts on mouse release.
-            hairline.MouseUp += (sender, e) => OnAddSelectionClicked(sender, e);
+            hairline.MouseUp += OnAddSelectionClicked;
             return hairline;
         }
 
