@@ -25,7 +25,7 @@ public class ShaleProjectView : Panel
     private static readonly Color BreadcrumbMuted = Color.FromRgb(0xA9A9A9);
     private static readonly Color PagerBg = Color.FromRgb(0x2B2A29);
 
-    private readonly global::ShalePlugin.Projects.ShaleAssetThumbnailCache _thumbnailCache;
+    private readonly ShaleAssetThumbnailCache _thumbnailCache;
     private readonly ShaleAssetCardRowLayout _cardRowLayout;
 
     private readonly DropDown _workspaceCombo;
@@ -52,7 +52,7 @@ public class ShaleProjectView : Panel
         // Full width is used until the first SizeChanged fits the cards to the panel.
         _cardWidth = CardWidthPx;
         BackgroundColor = ShaleStyle.Colors.Background;
-        _thumbnailCache = new global::ShalePlugin.Projects.ShaleAssetThumbnailCache(new HttpClient());
+        _thumbnailCache = new ShaleAssetThumbnailCache(new HttpClient());
         _workspaceCombo = new DropDown
         {
             ItemTextBinding = Binding.Property<ShaleOrganisation, string>(o => o.Name),
@@ -231,7 +231,7 @@ public class ShaleProjectView : Panel
         );
     }
 
-    private static Control MakeLinkAction(string text, System.EventHandler<MouseEventArgs> onClick)
+    private static Control MakeLinkAction(string text, EventHandler<MouseEventArgs> onClick)
     {
         var holder = new Panel
         {
@@ -281,7 +281,7 @@ public class ShaleProjectView : Panel
     /// Height follows width at the 300:170 ratio. It multiplies before dividing so integer division
     /// loses less. For example, width 240 gives 170 * 240 / 300 = 136.
     /// </summary>
-    private Size ThumbnailSize => new(_cardWidth, (int)ThumbnailHeightPx * _cardWidth / CardWidthPx);
+    private Size ThumbnailSize => new(_cardWidth, ThumbnailHeightPx * _cardWidth / CardWidthPx);
 
     private void Rebuild()
     {
@@ -504,7 +504,7 @@ public class ShaleProjectView : Panel
     private static string FormatShortDate(string iso)
     {
         // TryParse means an empty or malformed date returns an empty string instead of throwing.
-        if (!System.DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
+        if (!DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
         {
             return string.Empty;
         }
@@ -549,7 +549,7 @@ public class ShaleProjectView : Panel
         );
     }
 
-    private void ShowCreateDialog(string title, string promptLabel, string hint, System.Func<string, System.Threading.Tasks.Task<(bool ok, string message)>> create)
+    private void ShowCreateDialog(string title, string promptLabel, string hint, Func<string, Task<(bool ok, string message)>> create)
     {
         var nameBox = new TextBox { PlaceholderText = hint };
         var dialog = new Dialog
@@ -627,7 +627,7 @@ public class ShaleProjectView : Panel
     /// Only failures are reported, through the status label. Success relies on the session raising
     /// its change events.
     /// </summary>
-    private async System.Threading.Tasks.Task SubmitCreateAsync(string name, System.Func<string, System.Threading.Tasks.Task<(bool ok, string message)>> create)
+    private async Task SubmitCreateAsync(string name, Func<string, Task<(bool ok, string message)>> create)
     {
         var (ok, message) = await create(name);
         if (!ok)
