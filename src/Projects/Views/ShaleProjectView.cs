@@ -183,7 +183,7 @@ public class ShaleProjectView : Panel
     {
         return new TableLayout(new TableRow(cells))
         {
-            Spacing = new Size(CardWidthStep, 0),
+            Spacing = new Size(10, 0),
         };
     }
 
@@ -207,8 +207,7 @@ public class ShaleProjectView : Panel
 
     private Control BuildFieldRow(string label, Control field, Control trailing)
     {
-        int lineHeight = SelectorRowInset;
-        int fieldWidth = 340;
+        int stackBelowWidth = 340;
         var labelChip = new Panel
         {
             Width = 80,
@@ -222,8 +221,8 @@ public class ShaleProjectView : Panel
         };
         return ShaleStyle.Layouts.MakeStackingRow(
             this,
-            lineHeight,
-            fieldWidth,
+            SelectorRowInset,
+            stackBelowWidth,
             labelChip,
             field,
             new TableLayout(new TableRow(new TableCell(null, true), trailing)) { Width = 76 },
