@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Http;
-using ShalePlugin.Auth;
-using ShalePlugin.Core;
 
 namespace ShalePlugin.Projects;
 
