@@ -20,7 +20,7 @@ public class ShaleProjectSession
             if (_instance == null)
             {
                 _instance = new ShaleProjectSession(
-                    new ShaleHttpProjectBackend(new System.Net.Http.HttpClient()),
+                    new ShaleHttpProjectBackend(new HttpClient()),
                     new RhinoSettingsProjectStore(ShalePlugin.Instance),
                     ShaleSession.Instance);
             }
