@@ -9,10 +9,10 @@ using ShalePlugin.Core;
 
 namespace ShalePlugin.Projects
 {
-    // Fetches a model asset's thumbnail through the storage read endpoint and decodes it
-    // into an Eto <see cref="Bitmap"/> for display in the picker's Model rows. Fetches are
+    // Fetches an asset's thumbnail through the storage read endpoint and decodes it
+    // into an Eto <see cref="Bitmap"/> for display on the Project tab's asset cards. Fetches are
     // cached per asset id and de-duplicated while in flight so re-rendering the list never
-    // re-downloads. Failures cache a shared grey placeholder, so a missing or undecodable
+    // re-downloads. Failures cache a grey placeholder, so a missing or undecodable
     // thumbnail degrades to a uniform blank tile rather than retrying every render.
     public class ShaleAssetThumbnailCache
     {
