@@ -116,11 +116,9 @@ public static class ShaleNoteMarkerPlacement
             (bounds.Min.Z + bounds.Max.Z) / 2);
 
         var noteIds = group.Notes.Select(n => n.Id).ToList();
-        const ShaleNoteMarkerKind kind = ShaleNoteMarkerKind.Model;
         // The label is the note count, e.g. "3" for a group of three notes.
         var label = group.Notes.Count.ToString();
-        var orderedNoteIds = noteIds;
-        return new ShaleNoteMarker(center, kind, label, orderedNoteIds, null, bounds);
+        return new ShaleNoteMarker(center, ShaleNoteMarkerKind.Model, label, noteIds, null, bounds);
     }
 
     private static BoundingBox UnionBounds(IReadOnlyList<ShaleTaggedMeshSummary> matched)
