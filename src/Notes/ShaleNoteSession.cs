@@ -103,11 +103,11 @@ public class ShaleNoteSession
 
         // Model and image assets are fetched together. The combined list keeps models first, then
         // images.
-        var projectAssetTasks = await System.Threading.Tasks.Task.WhenAll(
+        var projectAssetLists = await Task.WhenAll(
             _projectSession.GetEmbeddedModelAssetsAsync(asset.Id),
             _projectSession.GetProjectAssetsAsync("image"));
-        var otherAssets = projectAssetTasks.SelectMany(list => list).ToList();
-        var results = await System.Threading.Tasks.Task.WhenAll(
+        var otherAssets = projectAssetLists.SelectMany(list => list).ToList();
+        var results = await Task.WhenAll(
             otherAssets.Select(other =>
                 _backend.FetchNotesAsync(credentials.ServerUrl, credentials.SessionId, other.Id)));
         for (var i = 0; i < otherAssets.Count; i++)
