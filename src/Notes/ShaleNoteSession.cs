@@ -307,7 +307,7 @@ public class ShaleNoteSession
         if (!string.IsNullOrEmpty(SearchQuery) &&
             note.DisplayTitle.IndexOf(SearchQuery, StringComparison.OrdinalIgnoreCase) < 0 &&
             note.AuthorName.IndexOf(SearchQuery, StringComparison.OrdinalIgnoreCase) < 0 &&
-            // A short version label like "IV" is not in the title, so the asset's own label is
+            // A short version label like "v2" is not in the title, so the asset's own label is
             // searched too.
             !string.Equals(SearchQuery.Trim(), ShaleNoteVersion.GetShortVersionLabel(note),
                 StringComparison.OrdinalIgnoreCase))
