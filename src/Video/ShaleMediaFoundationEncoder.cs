@@ -156,7 +156,7 @@ internal sealed class ShaleMediaFoundationEncoder : IShaleVideoEncoder
         Check(MFCreateMediaType(out var type));
         type.SetGUID(MfMtMajorType, MfMediaTypeVideo);
         type.SetGUID(MfMtSubtype, subtype);
-        type.SetUINT32(MfMtInterlaceMode, (int)InterlaceProgressive);
+        type.SetUINT32(MfMtInterlaceMode, InterlaceProgressive);
         // For 1920 by 1080, Pack gives 0x0000_0780_0000_0438.
         type.SetUINT64(MfMtFrameSize, Pack(_width, _height));
         type.SetUINT64(MfMtFrameRate, Pack(framesPerSecond, 1));
