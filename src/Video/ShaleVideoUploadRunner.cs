@@ -37,7 +37,7 @@ public class ShaleVideoUploadRunner
     private readonly IShaleProjectBackend _backend;
     private readonly IShaleVersionUpload _versionUpload;
     private readonly Func<string, byte[]> _readAllBytes;
-    private const int MaxRetries = 3;
+    private const int MaxAttempts = 3;
 
     public ShaleVideoUploadRunner(
         IShaleProjectBackend backend,
@@ -58,7 +58,7 @@ public class ShaleVideoUploadRunner
         // prefix.
         string contentHash = ShaleHash.ContentHash(videoBytes);
 
-        // Only resolving the asset is retried, up to MaxRetries (3) attempts in all. The file
+        // Only resolving the asset is retried, up to MaxAttempts (3) attempts in all. The file
         // upload below runs once.
         string assetId = await RetryAsync(() => ResolveAssetIdAsync(serverUrl, token, projectId, outputName));
         if (assetId == null)
@@ -122,7 +122,7 @@ public class ShaleVideoUploadRunner
 
     private static async Task<string> RetryAsync(Func<Task<string>> action)
     {
-        for (int attempt = 0; attempt < MaxRetries; attempt++)
+        for (int attempt = 0; attempt < MaxAttempts; attempt++)
         {
             // Attempts run back to back with no delay. Exceptions aren't caught, so a throwing
             // call ends the upload without further attempts.
