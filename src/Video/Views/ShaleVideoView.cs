@@ -445,8 +445,8 @@ namespace ShalePlugin.Video.Views
             // Guid.Empty stands for "no curve". An id whose object still exists but is no longer a
             // curve also counts as none.
             if (doc == null || id == Guid.Empty) return null;
-            var obj = doc.Objects.FindId(id);
-            return obj?.Geometry is Curve ? obj : null;
+            var rhinoObject = doc.Objects.FindId(id);
+            return rhinoObject?.Geometry is Curve ? rhinoObject : null;
         }
 
         void OnEndOpenDocument(object sender, DocumentOpenEventArgs e) => Application.Instance.AsyncInvoke(() => RebuildNamedViews());
