@@ -481,8 +481,7 @@ internal sealed class ShaleAVFoundationEncoder : IShaleVideoEncoder
         Marshal.ReadIntPtr(NativeLibrary.GetExport(library, name));
 
     /// <summary>
-    /// The error comes back as NSString constants read through Constant, which points at the export
-    /// and reads the NSString pointer stored there.
+    /// The NSError's localizedDescription, or "unknown error" when there is no error or no text.
     /// </summary>
     private static string Describe(IntPtr nsError)
     {
