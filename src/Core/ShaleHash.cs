@@ -19,7 +19,7 @@ namespace ShalePlugin.Core
         {
             // The native result is returned as is. The managed fall-back must produce the same
             // lowercase hex, so both paths give identical strings.
-            if (ShaleLib.ContentHashFile(path, out var rust, out _)) return rust;
+            if (ShaleLib.ContentHashFile(path, out var nativeResult, out _)) return nativeResult;
 
             // Fall-back (lib gone): stream the file and hash on the C# side.
             using var stream = File.OpenRead(path);
@@ -40,7 +40,7 @@ namespace ShalePlugin.Core
         /// </summary>
         public static uint HashName(string name)
         {
-            if (ShaleLib.HashName(name, out var rust, out _)) return rust;
+            if (ShaleLib.HashName(name, out var nativeResult, out _)) return nativeResult;
 
             // Fall-back: the managed hash.
             return ShaleMurmurHash3.Hash(Encoding.UTF8.GetBytes(name ?? string.Empty), 0);
@@ -52,7 +52,7 @@ namespace ShalePlugin.Core
         /// </summary>
         public static uint CryptomatteNode(string name)
         {
-            if (ShaleLib.CryptomatteNode(name, out var rust, out _)) return rust;
+            if (ShaleLib.CryptomatteNode(name, out var nativeResult, out _)) return nativeResult;
 
             // Fall-back: the managed composition.
             return ShaleMurmurHash3.HashFloatBits(

@@ -172,11 +172,11 @@ namespace ShalePlugin.Core
                             // 0xAARRGGBB. For example, 0x80FF2010 gives R 0xFF, G 0x20, B 0x10 and
                             // A 0x80 in the R, G, B, A output.
                             var argb = data.TranslateDataToArgb(Marshal.ReadInt32(row, x * 4));
-                            var o = (y * width + x) * 4;
-                            pixels[o] = (byte)(argb >> 16);
-                            pixels[o + 1] = (byte)(argb >> 8);
-                            pixels[o + 2] = (byte)argb;
-                            pixels[o + 3] = (byte)(argb >> 24);
+                            var index = (y * width + x) * 4;
+                            pixels[index] = (byte)(argb >> 16);
+                            pixels[index + 1] = (byte)(argb >> 8);
+                            pixels[index + 2] = (byte)argb;
+                            pixels[index + 3] = (byte)(argb >> 24);
                         }
                     }
                 }
@@ -194,11 +194,11 @@ namespace ShalePlugin.Core
                         var row = IntPtr.Add(data.Data, y * data.ScanWidth);
                         for (var x = 0; x < image.Width; x++)
                         {
-                            var o = (y * image.Width + x) * 4;
+                            var index = (y * image.Width + x) * 4;
                             // This is the inverse of Read: R, G, B, A bytes are packed into
                             // 0xAARRGGBB and then translated to the native word order.
-                            var argb = (image.Pixels[o + 3] << 24) | (image.Pixels[o] << 16) |
-                                       (image.Pixels[o + 1] << 8) | image.Pixels[o + 2];
+                            var argb = (image.Pixels[index + 3] << 24) | (image.Pixels[index] << 16) |
+                                       (image.Pixels[index + 1] << 8) | image.Pixels[index + 2];
                             Marshal.WriteInt32(row, x * 4, data.TranslateArgbToData(argb));
                         }
                     }

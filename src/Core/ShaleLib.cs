@@ -55,7 +55,7 @@ namespace ShalePlugin.Core
         private static extern int shale_upload_form_build_file(byte[] grantJson, byte[] name, byte[] filePath, byte[] bodyPath, byte[] contentTypeOut, nuint contentTypeOutSize);
 
         [DllImport(DllName, EntryPoint = "shale_version_files_build_file", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int shale_version_files_build_file(int kind, byte[] @file, byte[] thumbnail, byte[] hash, byte[] outputPath);
+        private static extern int shale_version_files_build_file(int kind, byte[] file, byte[] thumbnail, byte[] hash, byte[] outputPath);
 
         [DllImport(DllName, EntryPoint = "shale_embeds_build_file", CallingConvention = CallingConvention.Cdecl)]
         private static extern int shale_embeds_build_file(byte[] sceneGraphPath, byte[] tagsPath, byte[] outputPath);
@@ -264,7 +264,7 @@ namespace ShalePlugin.Core
             return Finish(status, contentTypeBuffer, out contentType, out error);
         }
 
-        public static bool BuildVersionFilesFile(ShaleLibVersionKind kind, string @file, string thumbnail, string hash, string outputPath, out string error)
+        public static bool BuildVersionFilesFile(ShaleLibVersionKind kind, string file, string thumbnail, string hash, string outputPath, out string error)
         {
             if (!EnsureAvailable(out error))
             {
@@ -275,7 +275,7 @@ namespace ShalePlugin.Core
             {
                 status = shale_version_files_build_file(
                     (int)kind,
-                    ToUtf8(@file),
+                    ToUtf8(file),
                     thumbnail == null ? null : ToUtf8(thumbnail),
                     hash == null ? null : ToUtf8(hash),
                     ToUtf8(outputPath));

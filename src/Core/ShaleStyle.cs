@@ -266,16 +266,16 @@ public static class ShaleStyle
 
         // Count chip: orange count text on a brown-dark fill. The label is
         // handed out so callers can keep updating the count in place.
-        public static Panel MakeCountChip(out Label text)
+        public static Panel MakeCountChip(out Label countLabel)
         {
             var count = new Label
             {
                 TextColor = ShaleStyle.Colors.V2.ChipText,
                 Font = ShaleStyle.Fonts.Bold(9),
             };
-            // The same Label instance sits inside the chip. Setting text.Text later updates the
-            // chip without rebuilding it.
-            text = count;
+            // The same Label instance sits inside the chip. Setting countLabel.Text later updates
+            // the chip without rebuilding it.
+            countLabel = count;
             return new Panel
             {
                 BackgroundColor = ShaleStyle.Colors.V2.ChipBg,
