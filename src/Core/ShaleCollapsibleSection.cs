@@ -80,7 +80,7 @@ namespace ShalePlugin.Core
                 BackgroundColor = ShaleStyle.Colors.V2.SectionBg,
                 Content = new TableLayout(headerRow)
                 {
-                    Padding = new Padding(16, 10),
+                    Padding = ShaleStyle.Spacing.HeaderPadding,
                     Spacing = new Size(8, 0)
                 }
             };

@@ -212,9 +212,8 @@ public static class ShaleStyle
                 row.Cells.Add(trailing);
 
             var bar = new Panel { BackgroundColor = ShaleStyle.Colors.V2.SectionBg };
-            // 16/10 matches Spacing.HeaderPadding (XL, M). The 12px spacing separates each pair of
-            // cells horizontally.
-            bar.Content = new TableLayout(row) { Padding = new Padding(16, 10), Spacing = new Size(12, 0) };
+            // The 12px spacing separates each pair of cells horizontally.
+            bar.Content = new TableLayout(row) { Padding = ShaleStyle.Spacing.HeaderPadding, Spacing = new Size(12, 0) };
             return bar;
         }
 
