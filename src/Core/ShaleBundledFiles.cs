@@ -10,7 +10,8 @@ namespace ShalePlugin.Core
     {
         /// <summary>
         /// Resolves a file in a tool's folder under <c>ThirdParty/</c>, inside
-        /// the current platform's native subfolder.
+        /// the current platform's native subfolder. For example, ResolveNative("x", "a.dll") gives
+        /// &lt;plugin folder&gt;/ThirdParty/x/&lt;NativeFolder&gt;/a.dll.
         /// </summary>
         public static string ResolveNative(string tool, string fileName) =>
             Path.Combine(PluginFolder, "ThirdParty", tool, ShalePlatform.NativeFolder, fileName);

@@ -14,10 +14,6 @@ namespace ShalePlugin.Core
         private readonly Control _body;
         private bool _expanded;
 
-        /// <summary>
-        /// For example, ResolveNative("x", "a.dll") gives &lt;plugin
-        /// folder&gt;/ThirdParty/x/&lt;NativeFolder&gt;/a.dll.
-        /// </summary>
         public ShaleCollapsibleSection(
             string title,
             Control body,
