@@ -169,7 +169,7 @@ namespace ShalePlugin.Auth
         /// </summary>
         private static void AddPluginHeader(HttpRequestMessage request)
         {
-            request.Headers.TryAddWithoutValidation("X-Shale-Plugin", ShalePluginRelease.HeaderValue);
+            request.Headers.TryAddWithoutValidation(ShalePluginRelease.HeaderName, ShalePluginRelease.HeaderValue);
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace ShalePlugin.Auth
         {
             return statusCode switch
             {
-                426 => "This version of the Shale plugin is no longer supported. Please update the plugin.",
+                ShalePluginRelease.UpgradeRequiredStatusCode => ShalePluginRelease.UpgradeRequiredMessage,
                 401 or 403 => unauthorizedMessage,
                 0 => "Could not connect to the server. Check your connection and try again.",
                 _ => $"Server error ({statusCode}).",
