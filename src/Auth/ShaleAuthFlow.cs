@@ -81,8 +81,8 @@ namespace ShalePlugin.Auth
             }
 
             var target = tokens[1];
-            var query = target.IndexOf('?');
-            if (query < 0)
+            var queryStart = target.IndexOf('?');
+            if (queryStart < 0)
             {
                 return ShaleLoopbackRequest.Ignored;
             }
@@ -90,7 +90,7 @@ namespace ShalePlugin.Auth
             string code = string.Empty, state = string.Empty, error = string.Empty;
             // Keys are matched case-sensitively and are not unescaped. A repeated key keeps its
             // last value, and parts without '=' are skipped.
-            foreach (var part in target.Substring(query + 1).Split('&'))
+            foreach (var part in target.Substring(queryStart + 1).Split('&'))
             {
                 var eq = part.IndexOf('=');
                 if (eq < 0)

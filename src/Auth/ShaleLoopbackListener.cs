@@ -87,10 +87,10 @@ namespace ShalePlugin.Auth
 
                 using (client)
                 {
-                    var outcome = await ServeOneAsync(client);
-                    if (outcome.Outcome != ShaleLoopbackOutcome.Ignored)
+                    var request = await ServeOneAsync(client);
+                    if (request.Outcome != ShaleLoopbackOutcome.Ignored)
                     {
-                        return outcome;
+                        return request;
                     }
                 }
             }
