@@ -584,7 +584,7 @@ public class ShaleCaptureView : Panel
   private (Control, Label, Label, ImageView, Icon, Icon) BuildCreateTile(string iconFile, string title, string description, EventHandler onClick)
   {
     var icon = ShaleStyle.Images.GetIcon(iconFile, CreateTileIconSize, false);
-    var highlightedIcon = ShaleStyle.Images.GetIcon(iconFile, CreateTileIconSize, true);
+    var dimmedIcon = ShaleStyle.Images.GetIcon(iconFile, CreateTileIconSize, true);
     var iconView = new ImageView { Image = icon, Size = new Size(CreateTileIconSize, CreateTileIconSize) };
 
     var titleLabel = new Label
@@ -625,7 +625,7 @@ public class ShaleCaptureView : Panel
       }
     };
 
-    return (card, titleLabel, descriptionLabel, iconView, icon, highlightedIcon);
+    return (card, titleLabel, descriptionLabel, iconView, icon, dimmedIcon);
   }
 
   private Control BuildCreateTilesRow() =>
@@ -669,12 +669,12 @@ public class ShaleCaptureView : Panel
     _hasActiveAssetForCreate = hasAsset;
     // Without an asset, each tile is disabled, its title is dimmed and it shows the second icon of
     // its tuple.
-    foreach (var (tileControl, tileTitle, tileDesc, tileIcon, icon, highlightedIcon) in _createTiles)
+    foreach (var (tileControl, tileTitle, tileDesc, tileIcon, icon, dimmedIcon) in _createTiles)
     {
       tileControl.Enabled = hasAsset;
 
       tileTitle.TextColor = hasAsset ? ShaleStyle.Colors.V2.TextPrimary : ShaleStyle.Colors.V2.TextMutedDim;
-      tileIcon.Image = hasAsset ? icon : highlightedIcon;
+      tileIcon.Image = hasAsset ? icon : dimmedIcon;
     }
     _resolutionDropDown.Enabled = hasAsset;
     _exportFormatDropDown.Enabled = hasAsset;
@@ -1073,8 +1073,8 @@ public class ShaleCaptureView : Panel
       return;
     }
 
-    var anyObject = doc.Objects.GetSelectedObjects(includeLights: false, includeGrips: false).ToList();
-    if (anyObject.Count == 0)
+    var selectedObjects = doc.Objects.GetSelectedObjects(includeLights: false, includeGrips: false).ToList();
+    if (selectedObjects.Count == 0)
     {
       ShaleLogSession.Instance.Log("Select an object in the viewport first.");
       return;
@@ -1082,7 +1082,7 @@ public class ShaleCaptureView : Panel
 
     // Only the first selected object is used. The marker goes to the centre of its accurate
     // bounding box.
-    var selectionBox = anyObject[0].Geometry.GetBoundingBox(accurate: true);
+    var selectionBox = selectedObjects[0].Geometry.GetBoundingBox(accurate: true);
     CreateMarkerAt(doc, selectionBox.Center);
   }
 
@@ -1222,8 +1222,8 @@ public class ShaleCaptureView : Panel
 
     // Counts only markers actually added. With the default 3×3×1 grid that is 9 when every point
     // was created.
-    var marked = ShaleCaptureSession.Instance.CachedMarkers.Count(m => m.GroupId == rig.Id);
-    ShaleLogSession.Instance.Log($"Created {rig.Name} ({marked} camera{(marked == 1 ? string.Empty : "s")}).");
+    var cameraCount = ShaleCaptureSession.Instance.CachedMarkers.Count(m => m.GroupId == rig.Id);
+    ShaleLogSession.Instance.Log($"Created {rig.Name} ({cameraCount} camera{(cameraCount == 1 ? string.Empty : "s")}).");
   }
 
   private void OnGridSettingsChanged(object? sender, EventArgs e)
@@ -1442,8 +1442,8 @@ public class ShaleCaptureView : Panel
     _splineNodeCountStepper.Value = rig.NodeCount;
     _suppressSplineSettingsChanged = false;
 
-    var marked = ShaleCaptureSession.Instance.CachedMarkers.Count(m => m.GroupId == rig.Id);
-    ShaleLogSession.Instance.Log($"Created {rig.Name} ({marked} camera{(marked == 1 ? string.Empty : "s")}).");
+    var cameraCount = ShaleCaptureSession.Instance.CachedMarkers.Count(m => m.GroupId == rig.Id);
+    ShaleLogSession.Instance.Log($"Created {rig.Name} ({cameraCount} camera{(cameraCount == 1 ? string.Empty : "s")}).");
   }
 
   private void OnSplineSettingsChanged(object? sender, EventArgs e)
@@ -1799,9 +1799,9 @@ public class ShaleCaptureView : Panel
       ShaleCubeToEquirectStitcher.Stitch(faceRgbaBytes, faceSize, equirectRgba, stitchedWidth, stitchedHeight);
 
       var tileSize = stitchedWidth / 8;
-      var tileSet = ShaleCaptureTiler.BuildTileSetPreferringShaleLib(equirectRgba, stitchedWidth, stitchedHeight, format, ktxExePath, out var fileExtension);
+      var tileSet = ShaleCaptureTiler.BuildTileSetPreferringShaleLib(equirectRgba, stitchedWidth, stitchedHeight, format, ktxExePath, out var tileHash);
 
-      return ShaleCaptureNodeResult.Ok(fileExtension, tileSet, stitchedWidth, stitchedHeight, tileSize);
+      return ShaleCaptureNodeResult.Ok(tileHash, tileSet, stitchedWidth, stitchedHeight, tileSize);
     }
     catch (Exception ex)
     {
