@@ -19,7 +19,6 @@ namespace ShalePlugin.Capture.Views;
 
 public class ShaleCaptureView : Panel
 {
-  private const string CamerasLayerName = "Shale::Cameras";
   private const int CameraListVisibleHeight = 150;
 
   private readonly IShaleProjectBackend _backend;
@@ -111,8 +110,8 @@ public class ShaleCaptureView : Panel
 
   public ShaleCaptureView()
   {
-    _backend = new global::ShalePlugin.Projects.ShaleHttpProjectBackend(ShaleHttpClient.UploadTransport);
-    _versionUpload = global::ShalePlugin.Upload.ShaleVersionUploader.Create(ShaleHttpClient.UploadTransport);
+    _backend = new ShaleHttpProjectBackend(ShaleHttpClient.UploadTransport);
+    _versionUpload = ShaleVersionUploader.Create(ShaleHttpClient.UploadTransport);
     _resumeStore = new ShaleCaptureResumeStore();
     _rowRenderTracker = new ShaleCaptureRowRenderTracker();
     _pendingMarkerPositionSyncIds = new HashSet<Guid>();
@@ -1160,7 +1159,7 @@ public class ShaleCaptureView : Panel
     $"ShaleGrid_{ShaleCaptureSession.Instance.CachedGridRigs.Count + 1:000}";
 
   private static int EnsureCamerasLayer(RhinoDoc doc) =>
-    EnsureLayer(doc, CamerasLayerName);
+    EnsureLayer(doc, ShaleCaptureMarkerTagger.CamerasLayerName);
 
   private static int EnsureLayer(RhinoDoc doc, string layerName)
   {
@@ -1200,7 +1199,7 @@ public class ShaleCaptureView : Panel
 
   private void CreateGridAt(RhinoDoc doc, Point3d position)
   {
-    var layerIndex = EnsureLayer(doc, "Shale::Rigs");
+    var layerIndex = EnsureLayer(doc, ShaleCaptureMarkerTagger.RigsLayerName);
     var name = GetNextGridName();
     var anchorId = ShaleCaptureGridAnchor.Insert(doc, position, layerIndex, name);
 
@@ -1415,7 +1414,7 @@ public class ShaleCaptureView : Panel
 
   private void CreateSplineAt(RhinoDoc doc, Point3d position)
   {
-    var layerIndex = EnsureLayer(doc, "Shale::Rigs");
+    var layerIndex = EnsureLayer(doc, ShaleCaptureMarkerTagger.RigsLayerName);
     var name = GetNextSplineName();
     var halfLength = GetDefaultSplineHalfLength(doc);
     // The default path is a straight line along world Y centred on the camera. In a metre document
@@ -1555,7 +1554,7 @@ public class ShaleCaptureView : Panel
       return;
     }
 
-    var layerIndex = doc.Layers.FindByFullPath(CamerasLayerName, -1);
+    var layerIndex = doc.Layers.FindByFullPath(ShaleCaptureMarkerTagger.CamerasLayerName, -1);
     var layer = layerIndex < 0 ? null : doc.Layers[layerIndex];
     if (layer == null)
     {
