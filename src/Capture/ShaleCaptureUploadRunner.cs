@@ -181,8 +181,8 @@ public class ShaleCaptureUploadRunner
             (ShaleCaptureMarker marker, ShaleCaptureNodeResult result) = capturedMarkers[i];
             // Must run once per captured marker, in order, because both resolvers advance shared
             // per-group counters.
-            string folderKey = ResolveFolderKey(marker, ref groupPathAssigner);
-            string relativeOutputDir = ResolveRelativeOutputDir(marker, ref splineNodeOrdinalByGroupKey);
+            string folderKey = ResolveFolderKey(marker, groupPathAssigner);
+            string relativeOutputDir = ResolveRelativeOutputDir(marker, splineNodeOrdinalByGroupKey);
             string nodeFolder = $"{folderKey}/{relativeOutputDir}";
 
             foreach (ShaleCaptureTileFile file in result.Files)
@@ -369,8 +369,7 @@ public class ShaleCaptureUploadRunner
             .Select(n => new ShaleCaptureMarkerOutcome(
                 new ShaleCaptureMarker(
                     Guid.NewGuid(), Guid.NewGuid(), n.Name,
-                    new Rhino.Geometry.Point3d(n.PositionX, n.PositionY, n.PositionZ),
-                    null, null, null, null, null, null, null, null, null),
+                    new Rhino.Geometry.Point3d(n.PositionX, n.PositionY, n.PositionZ)),
                 true,
                 string.Empty))
             .ToList();
@@ -533,7 +532,7 @@ public class ShaleCaptureUploadRunner
     /// marker keeps its own. A spline group's folder comes from its spline index, any other
     /// group's (or ungrouped marker's) from its grid index.
     /// </summary>
-    private static string ResolveFolderKey(ShaleCaptureMarker marker, ref ShaleCaptureGroupPathAssigner groupPathAssigner)
+    private static string ResolveFolderKey(ShaleCaptureMarker marker, ShaleCaptureGroupPathAssigner groupPathAssigner)
     {
         // Spline groups get a spline path. Grid groups, other group types and ungrouped markers
         // all share the grid-index sequence.
@@ -554,7 +553,7 @@ public class ShaleCaptureUploadRunner
     /// </summary>
     private static string ResolveRelativeOutputDir(
         ShaleCaptureMarker marker,
-        ref Dictionary<Guid, int> splineNodeOrdinalByGroupKey)
+        Dictionary<Guid, int> splineNodeOrdinalByGroupKey)
     {
         // Missing indices become 0. For example, U=2, V=null, W=1 gives "2_0_1".
         if (marker.GroupId.HasValue && marker.GroupType == ShaleCaptureGroupType.Grid)
