@@ -47,7 +47,7 @@ namespace ShalePlugin.Capture
             // Renaming a member stops older tags from parsing, and they come back with a null
             // group type.
             var hasGroupType = Enum.TryParse<ShaleCaptureGroupType>(attrs.GetUserString(GroupTypeKey), out var parsedGroupType);
-            ShaleCaptureGroupType? groupType = hasGroupType ? (ShaleCaptureGroupType?)parsedGroupType : null;
+            ShaleCaptureGroupType? groupType = hasGroupType ? parsedGroupType : null;
 
             var groupName = attrs.GetUserString(GroupNameKey);
             var indiceU = ParseNullableInt(attrs.GetUserString(IndiceUKey));
@@ -78,7 +78,7 @@ namespace ShalePlugin.Capture
         /// </summary>
         private static int? ParseNullableInt(string? text)
         {
-            return int.TryParse(text, out var v) ? (int?)v : null;
+            return int.TryParse(text, out var v) ? v : null;
         }
 
         /// <summary>
