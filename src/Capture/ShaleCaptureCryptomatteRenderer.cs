@@ -88,16 +88,16 @@ public static class ShaleCaptureCryptomatteRenderer
                         var rayDirection = ShaleCubeToEquirectStitcher.WebDirectionToRhino(webDirection);
                         var ray = new Ray3d(position, rayDirection);
 
-                        var hitParam = Rhino.Geometry.Intersect.Intersection.MeshRay(combined, ray, out var hit);
+                        var hitParam = Intersection.MeshRay(combined, ray, out var hitFaces);
                         // A negative parameter or an empty face list means this sample missed. It
                         // then adds nothing to the pixel.
-                        if (hitParam < 0 || hit == null || hit.Length == 0)
+                        if (hitParam < 0 || hitFaces == null || hitFaces.Length == 0)
                         {
                             continue;
                         }
 
                         distances.Add(hitParam);
-                        faceIndices.Add(hit[0]);
+                        faceIndices.Add(hitFaces[0]);
                     }
                 }
 
@@ -112,9 +112,9 @@ public static class ShaleCaptureCryptomatteRenderer
                 var displayName = displayNamesArray[objectIndex];
                 var hashFloat = hashFloatsArray[objectIndex];
 
-                var numericIndex = y * width + x;
-                hashR[numericIndex] = hashFloat;
-                coverageG[numericIndex] = 1.0f;
+                var pixelIndex = y * width + x;
+                hashR[pixelIndex] = hashFloat;
+                coverageG[pixelIndex] = 1.0f;
 
                 // Every pixel of one object writes the same key and name, so overwriting the entry
                 // is harmless.
