@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json.Serialization;
+using System.Text.Json;
 using Rhino.Geometry;
 
 namespace ShalePlugin.Capture;
-using System.Text.Json;
 
 public static class ShaleCaptureManifestBuilder
 {
