@@ -105,7 +105,7 @@ namespace ShalePlugin.Capture
             for (var ty = 0; ty < TileRows; ty++)
             {
                 // The file y index counts from the bottom, so crop row 0 (the top) is named _3.
-                var archYAxis = TileRows - 1 - ty;
+                var fileY = TileRows - 1 - ty;
 
                 for (var tx = 0; tx < TileColumns; tx++)
                 {
@@ -119,7 +119,7 @@ namespace ShalePlugin.Capture
                         continue;
                     }
 
-                    var fileName = TileFileName(tileSize, tileHash, tx, archYAxis, format);
+                    var fileName = TileFileName(tileSize, tileHash, tx, fileY, format);
 
                     tiles.Add(new ShaleCaptureTileFile(fileName, bytes));
                 }

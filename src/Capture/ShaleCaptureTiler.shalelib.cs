@@ -180,7 +180,7 @@ namespace ShalePlugin.Capture
                 var v = i / 255f;
                 // A linear segment near black and a power curve above it; Max keeps the power's
                 // base from going negative.
-                table[i] = v <= 0.039285716f ? v * 0.07738016f : (float)Math.Pow(Math.Max(0.0, 0.9478673f * v + 0.0521327f), 2.4000000953674316);
+                table[i] = v <= 0.039285716f ? v * 0.07738016f : (float)Math.Pow(Math.Max(0.0, 0.9478673f * v + 0.0521327f), 2.4f);
             }
             return table;
         }
